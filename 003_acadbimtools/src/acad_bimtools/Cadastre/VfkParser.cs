@@ -1,0 +1,30 @@
+/*
+ * Reads units and origin settings from the file's optional parameters, then passes them with the
+ * downloaded file's path to a native parsing function and returns its boolean result.
+ */
+using acad_bimtools.Common;
+using System.Runtime.InteropServices;
+
+namespace acad_bimtools.Cadastre
+{
+    public class VfkParser
+    {
+        [DllImport("BIMTech_Common.dll", EntryPoint = "CadastreTools_ParseVfk", CallingConvention = CallingConvention.StdCall)]
+        public extern static bool CadastreTools_ParseVfk([MarshalAs(UnmanagedType.LPWStr)] string aVfkFileFullPath, int aUnits = 1, bool aOriginAtCentre = false);
+
+        public bool CreateSvg(ExtractedFileArg vfkFile)
+        {
+            string vfkFileFullPath = vfkFile.DownloadFile;
+            int units = 1;
+            bool originAtZero = false;
+            if (vfkFile.Parameters != null)
+            {
+                int.TryParse(vfkFile.Parameters["units"], out units);
+                // Only the exact value "1" sets the origin-at-centre flag; any other value leaves
+                // it false.
+                originAtZero = (vfkFile.Parameters["origin"] == "1");
+            }
+            return CadastreTools_ParseVfk(vfkFileFullPath, units, originAtZero);
+        }
+    }
+}
