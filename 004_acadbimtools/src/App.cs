@@ -37,7 +37,7 @@ namespace acad_bimtools
 
         public static string userHash;
         public static System.Windows.Forms.Control syncCtrl;
-        internal static TalriTor.Addon.AutoCADAddon addon;
+        internal static acad_bimtools.Common.AutoCADAddon addon;
 
         private void SetLanguageBrand()
         {
@@ -86,7 +86,7 @@ namespace acad_bimtools
             string program = "AutoCAD";
             string path = System.Environment.GetFolderPath(System.Environment.SpecialFolder.CommonApplicationData) + "/" + @"SolveRia" + "/" + program + "/" + GetAsciiUserName() + "/" + "config.ini";
 
-            addon = new TalriTor.Addon.AutoCADAddon(path);
+            addon = new acad_bimtools.Common.AutoCADAddon(path);
 
 
             SetLanguageBrand();

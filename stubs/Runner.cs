@@ -1,0 +1,1 @@
+static class RunnerMain { static void Main(string[] a){} }
