@@ -67,6 +67,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public Database Database { get; } = new Database();
         public Editor Editor { get; }
         public string Name { get; set; } = "Drawing1.dwg";
+        public bool IsNamedDrawing { get; internal set; }
         public Autodesk.AutoCAD.DatabaseServices.TransactionManager TransactionManager => Database.TransactionManager;
         internal Document() { Editor = new Editor(this); }
         public DocumentLock LockDocument() => new DocumentLock();

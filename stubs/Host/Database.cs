@@ -68,7 +68,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() { }
     }
 
-    public class DBObject : IDisposable
+    public partial class DBObject : IDisposable
     {
         internal Database db;
         internal long handle;
@@ -109,6 +109,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         void Flush(string app, List<TypedValue> list) { if (app != null) xdata[app] = list.ToArray(); }
         public ResultBuffer GetXDataForApplication(string app) => xdata.TryGetValue(app, out var v) ? new ResultBuffer(v) : null;
         public void Erase() { IsErased = true; db?.Remove(this); }
+        public void Erase(bool erasing) { if (erasing) Erase(); }
         public virtual void Dispose() { }
         internal virtual void RemoveChild(long handle) { }
         internal virtual IEnumerable<DBObject> Children() { yield break; }
@@ -288,7 +289,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void Dispose() => Abort();
     }
 
-    public class Database : IDisposable
+    public partial class Database : IDisposable
     {
         internal readonly Dictionary<long, DBObject> objects = new Dictionary<long, DBObject>();
         long next = 1;

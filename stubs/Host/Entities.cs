@@ -135,6 +135,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
         public bool IsMirroredInX { get; set; }
+        public bool IsDefaultAlignment => Justify == AttachmentPoint.BaseLeft;
         public void AdjustAlignment(Database db) { }
         public override void TransformBy(Matrix3d m) { Position = Position.TransformBy(m); AlignmentPoint = AlignmentPoint.TransformBy(m); Height *= m.GetScale(); }
         internal override IEnumerable<Point3d> KeyPoints() => new[] { Position };

@@ -13,6 +13,13 @@ namespace Autodesk.AutoCAD.Geometry
         public override string ToString() => $"({X:0.###},{Y:0.###})";
     }
 
+    public struct Vector2d
+    {
+        public double X { get; }
+        public double Y { get; }
+        public Vector2d(double x, double y) { X = x; Y = y; }
+    }
+
     public struct Vector3d
     {
         public double X { get; }

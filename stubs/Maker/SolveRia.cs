@@ -9,7 +9,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 
 namespace SolveRia_Common_CS
 {
-    public class Point2D
+    public struct Point2D
     {
         public double X { get; set; }
         public double Y { get; set; }
@@ -122,7 +122,7 @@ namespace BIMTech_Common_CS
 
     public class LayerManager
     {
-        public ObjectId CreateLayer(Document doc, string name, Color color, LineWeight lineWeight, bool isOff, bool isFrozen)
+        public ObjectId CreateLayer(Document doc, string name, Color color, LineWeight lineWeight, bool isOff = false, bool isFrozen = false)
         {
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {

@@ -144,7 +144,7 @@ namespace acad_bimtools.Utils
                     }
 
                     // Place block by mouse clicks
-                    BlockEntityJig PlaceJig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, tx, br, references);
+                    Room.RoomJig PlaceJig = new Room.RoomJig(doc.Editor.CurrentUserCoordinateSystem, tx, br, references);
                     if (PlaceJig.Run() != Autodesk.AutoCAD.EditorInput.PromptStatus.OK)
                     {
                         return false;

@@ -95,6 +95,8 @@ namespace acad_bimtools.Room
             return SamplerStatus.OK;
         }
 
+        public PromptStatus Run() => Run(Application.DocumentManager.MdiActiveDocument);
+
         public PromptStatus Run(Document doc)
         {
             if (doc == null)

@@ -237,7 +237,7 @@ namespace acad_bimtools.Room
                         }
                     }
 
-                    BlockEntityJig jig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, tx, blockRef, ids);
+                    RoomJig jig = new RoomJig(doc.Editor.CurrentUserCoordinateSystem, tx, blockRef, ids);
 
                     // A cancelled jig returns before Commit, so disposing the transaction rolls
                     // back the block, its attributes and the polyline XData.

@@ -471,7 +471,7 @@ namespace acad_bimtools.Sandwich
                                     }
                                 }
 
-                                BlockEntityJig jig = new BlockEntityJig(ed.CurrentUserCoordinateSystem, tr, blockRef, dictAttdefAttref);
+                                Room.RoomJig jig = new Room.RoomJig(ed.CurrentUserCoordinateSystem, tr, blockRef, dictAttdefAttref);
                                 
                                 // Returning here skips Commit, so the transaction is disposed
                                 // without committing and the new block definition, reference and
