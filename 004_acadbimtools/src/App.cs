@@ -235,15 +235,15 @@ namespace acad_bimtools
                 var SIndex = indexA.ElementAt(0);
                 var EIndex = indexB.ElementAt(0);
 
-                System.Array.Copy(fileBytes, 0, newArray, 0, SIndex - 1);
+                System.Array.Copy(fileBytes, 0, newArray, 0, SIndex);
 
                 var enc = new System.Text.ASCIIEncoding();
 
                 var byToStrBef = enc.GetString(newArray);
 
-                System.Array.Copy(fileBytes, SIndex, newArray, SIndex - 1, (fileBytes.Length - EIndex) - endBytes.Length);
+                System.Array.Copy(fileBytes, EIndex + endBytes.Length, newArray, SIndex, (fileBytes.Length - EIndex) - endBytes.Length);
 
-                System.Array.Resize<byte>(ref newArray, (SIndex - 1) + (fileBytes.Length - EIndex) - endBytes.Length);
+                System.Array.Resize<byte>(ref newArray, SIndex + (fileBytes.Length - EIndex) - endBytes.Length);
 
                 return newArray;
 

@@ -215,7 +215,7 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             Console.Write(prompt.TrimStart('\n') + " ");
             var line = Input.ReadLine();
-            if (line != null && Input != Console.In) Console.WriteLine(line);
+            if (line != null && (Input != Console.In || Console.IsInputRedirected)) Console.WriteLine(line);
             return line?.Trim();
         }
 

@@ -1,0 +1,29 @@
+using System;
+using System.IO;
+using Autodesk.AutoCAD.ApplicationServices;
+using Autodesk.AutoCAD.EditorInput;
+
+/// <summary>The started program: the add-in initialized once in the host stand-in; each test types into a new drawing.</summary>
+static class Host
+{
+    static bool started;
+
+    /// <summary>Opens a new drawing, types the lines at the Command: prompt and returns what the program printed.</summary>
+    public static string Type(params string[] lines)
+    {
+        var output = new StringWriter();
+        var console = Console.Out;
+        Console.SetOut(output);
+        try
+        {
+            if (!started) { Runner.Start(typeof(acad_bimtools.App).Assembly); started = true; }
+            else Application.DocumentManager.Add();
+            Editor.Input = new StringReader(string.Join("\n", lines) + "\n");
+            Runner.Loop();
+        }
+        finally { Console.SetOut(console); }
+        return output.ToString();
+    }
+
+    public static Autodesk.AutoCAD.DatabaseServices.Database Drawing => Application.DocumentManager.MdiActiveDocument.Database;
+}
