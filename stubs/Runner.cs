@@ -150,9 +150,12 @@ public static class Runner
     /// <summary>The drawing's layers, then each model space entity: handle, type, layer and what it holds.</summary>
     public static string Listing(Database db)
     {
-        var w = new StringWriter();
+        var w = new StringWriter(System.Globalization.CultureInfo.InvariantCulture);
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        System.Threading.Thread.CurrentThread.CurrentCulture = System.Globalization.CultureInfo.InvariantCulture;
         w.WriteLine("Layers: " + string.Join(", ", db.AllObjects.OfType<LayerTableRecord>().Select(l => l.Name)));
         foreach (var e in db.ModelSpaceEntities()) Describe(w, e, "");
+        System.Threading.Thread.CurrentThread.CurrentCulture = culture;
         return w.ToString();
     }
 
@@ -162,6 +165,7 @@ public static class Runner
         if (e is BlockReference br)
         {
             foreach (var id in br.AttributeCollection) w.WriteLine($"{indent}    attribute {((Entity)id.db.objects[id.handle]).Describe()}");
+            if (br.BlockTableRecord.IsNull) return;
             var btr = (BlockTableRecord)br.BlockTableRecord.db.objects[br.BlockTableRecord.handle];
             foreach (var id in btr) if (id.db.objects[id.handle] is Entity child) Describe(w, child, indent + "    ");
         }

@@ -205,7 +205,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class AttributeReference : DBText
     {
-        Field fieldObj;
+        internal Field fieldObj;
         public string Tag { get; set; }
         public bool Invisible { get; set; }
         public bool HasFields => fieldObj != null;
@@ -231,7 +231,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId AppendAttribute(AttributeReference attribute)
         {
             var id = owner.Database.Register(attribute, owner.ObjectId);
-            if (attribute.HasFields && attribute.GetField().IsNull) attribute.SetField(new Field(""));
+            if (attribute.HasFields && attribute.GetField().IsNull) attribute.SetField(attribute.fieldObj);
             ids.Add(id);
             return id;
         }
