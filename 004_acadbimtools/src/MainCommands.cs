@@ -192,11 +192,11 @@ namespace acad_bimtools
         {
             var gen = new Cadastre.TerrainGenerator(curDoc);
 
-            string jsonPath = @"C:\Projects\0\terr\4a3fa9f53a7a8da7afe9f4ffa5b94620.txt";
-            string pngPath = @"C:\Projects\0\terr\ortho_4a3fa9f53a7a8da7afe9f4ffa5b94620.png";
+            string jsonPath = Settings.Instance.FilesDir + "4a3fa9f53a7a8da7afe9f4ffa5b94620.txt";
+            string pngPath = Settings.Instance.FilesDir + "ortho_4a3fa9f53a7a8da7afe9f4ffa5b94620.png";
 
-            // Terrain is generated only when this file exists; otherwise the step is skipped
-            // silently.
+            // Terrain is generated only when the catalogue delivered this file; otherwise the step
+            // is skipped silently.
             if (File.Exists(jsonPath))
             {
                 bool isSecc = gen.Generate(jsonPath, pngPath, textureInfo);
