@@ -233,7 +233,8 @@ namespace acad_bimtools.Common
                         }
                     }
 
-                    
+                    foreach (var vfk in Directory.GetFiles(aPath, "*.vfk"))
+                        RaiseEvent(new ExtractedFileArg { AppToolType = AppToolType.Vfk, DownloadFile = vfk, UpdateZoom = true });
                 }
                 else if (catalogue == AddonCommand.CADDetails)
                 {
