@@ -1,0 +1,72 @@
+using System;
+using System.IO;
+using System.Linq;
+using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.ApplicationServices;
+using Xunit;
+
+public class CadastreTests
+{
+    static readonly string resources = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources");
+
+    /// <summary>Types the lines with config.ini's catalogue set to the folder (none: the default catalogue).</summary>
+    static string TypeWithCatalogue(string catalogue, params string[] lines)
+    {
+        var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolveRia", "AutoCAD", Environment.UserName, "config.ini");
+        Directory.CreateDirectory(Path.GetDirectoryName(config));
+        if (catalogue != null) File.WriteAllText(config, "catalogue=" + catalogue + "\n");
+        try { return Host.Type(lines); }
+        finally { File.Delete(config); }
+    }
+
+    static long Parcel(Entity e) => Convert.ToInt64(new acad_bimtools.Cadastre.MapGenerator(null)
+        .GetExtensionDict(Application.DocumentManager.MdiActiveDocument, "parcel", e.ObjectId, DxfCode.Int64));
+
+    [Fact]
+    public void KatastrDrawsTheDeliveredMapAtItsTransformWithParcelIdsImageAndTerrain()
+    {
+        string output = TypeWithCatalogue(null, "KATASTR", "LIST");
+        Assert.Contains("Layers: 0, BT_ortofoto, BT_hranice_parcel, BT_text_parcel, BT_budovy, BT_znacky", output);
+        Assert.Contains("Polyline layer \"BT_hranice_parcel\" closed 4 vertices (510,310) (550,310) (550,350) (510,350) area 1600", output);
+        Assert.Contains("Polyline layer \"BT_hranice_parcel\" closed 3 vertices (520,320) (530,320) (530,330)", output);
+        Assert.Contains("DBText layer \"BT_text_parcel\" \"101/1\" at (540,340,0) height 2.5", output);
+        Assert.Contains("Line layer \"BT_budovy\" from (500,355,0) to (600,355,0)", output);
+        Assert.Contains("block \"BT_symbol_2001\" at (550,310,0)", output);
+        Assert.Contains("image " + Path.Combine(SolveRia_Common_CS.Settings.Instance.FilesDir, "ortho_4a3fa9f53a7a8da7afe9f4ffa5b94620.png") + " at (500,300,0) size 100 x 100", output);
+        Assert.Contains("PolyFaceMesh layer \"0\" 5 vertices 4 faces material TerrainTextureMaterial", output);
+        Assert.Contains("Command: ._zoom _e", output);
+        Assert.Contains(SolveRia_Common_CS.LocalizationManager.GetString("MsgCadastreDone"), output);
+        var parcels = Host.Drawing.ModelSpaceEntities().Where(e => e.Layer == "BT_hranice_parcel" || e.Layer == "BT_text_parcel");
+        Assert.Equal(new long[] { 1001, 1001, 1002, 1001, 1002 }, parcels.Select(Parcel));
+    }
+
+    [Fact]
+    public void DeliveredVfkIsTurnedIntoSvgByTheNativeParserAndItsParcelsDrawn()
+    {
+        string output = TypeWithCatalogue(Path.Combine(resources, "samples", "vfk"), "BTCADASTRE", "LIST");
+        Assert.Contains("Polyline layer \"BT_hranice_parcel\" closed 4 vertices (-744100,-1043200) (-744080,-1043200) (-744080,-1043230) (-744100,-1043230) area 600", output);
+        Assert.Contains("Polyline layer \"BT_hranice_parcel\" closed 4 vertices (-744080,-1043200) (-744080,-1043230) (-744060,-1043230) (-744060,-1043200) area 600", output);
+        Assert.Contains("DBText layer \"BT_text_parcel\" \"105/1\" at (-744090,-1043215,0)", output);
+        Assert.Contains("DBText layer \"BT_text_parcel\" \"106\" at (-744070,-1043215,0)", output);
+        Assert.Equal(new long[] { 2001, 2002, 2001, 2002 }, Host.Drawing.ModelSpaceEntities().Select(Parcel));
+    }
+
+    [Fact]
+    public void BadDeliveryEndsInAnErrorMessageAndAnEmptyOneDrawsNothing()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "cadastre_test_" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(dir, "cadastre"));
+        try
+        {
+            Assert.Equal("Command: BTCADASTRE\nCommand:", TypeWithCatalogue(dir, "BTCADASTRE").Trim());
+            File.WriteAllText(Path.Combine(dir, "cadastre", "map.svg"), "<svg xmlns=\"http://www.w3.org/2000/svg\"><g layer=");
+            File.WriteAllText(Path.Combine(dir, "cadastre", "map.vfk"), "&HVERZE;\"5.4\"\n&K\n");
+            string output = TypeWithCatalogue(dir, "BTCADASTRE");
+            string error = SolveRia_Common_CS.LocalizationManager.GetString("ErrDuringGen");
+            Assert.Contains(error + ":\nThere is an error in XML document", output);
+            Assert.Contains(error + ":\n\n" + SolveRia_Common_CS.LocalizationManager.GetString("ErrCadastreDataNotGenerated"), output);
+            Assert.Empty(Host.Drawing.ModelSpaceEntities());
+        }
+        finally { Directory.Delete(dir, true); }
+    }
+}
