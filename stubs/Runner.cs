@@ -48,6 +48,7 @@ public static class Runner
     /// <summary>Initializes the add-in, opens a drawing and collects its commands and the aliases of acad.pgp.</summary>
     public static void Start(Assembly addin)
     {
+        UrlOpener.Install();
         foreach (var type in addin.GetTypes())
             foreach (var m in type.GetMethods(BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static))
                 foreach (CommandMethodAttribute a in m.GetCustomAttributes(typeof(CommandMethodAttribute), false))
