@@ -23,7 +23,18 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public HatchPatternType PatternType { get; private set; }
         public bool Associative { get; set; }
         public int NumberOfLoops => loops.Count;
-        public void SetHatchPattern(HatchPatternType type, string name) { PatternType = type; PatternName = name; }
+        /// <summary>A custom pattern must be defined (*NAME) in the file NAME.pat in a folder of the support path.</summary>
+        public void SetHatchPattern(HatchPatternType type, string name)
+        {
+            if (type == HatchPatternType.CustomDefined)
+            {
+                var acad = (Interop.AcadApplication)ApplicationServices.Application.AcadApplication;
+                var file = acad.Preferences.Files.SupportPath.Split(';').Select(d => Path.Combine(d, name + ".pat")).FirstOrDefault(File.Exists);
+                if (file == null || !File.ReadLines(file).Any(l => l.StartsWith("*") && l.Substring(1).Split(',')[0].Trim() == name))
+                    throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "hatch pattern " + name);
+            }
+            PatternType = type; PatternName = name;
+        }
         /// <summary>The boundary is copied from the given curves, so the hatch keeps it when they are erased.</summary>
         public void AppendLoop(HatchLoopTypes type, ObjectIdCollection ids)
         {

@@ -1,0 +1,2 @@
+*SAMPLE_BRICK, Brick diagonal lines
+45, 0,0, 0,1
