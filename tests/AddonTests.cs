@@ -45,11 +45,8 @@ public class AddonTests
     public void ProxyCredentialsAreAskedRememberedUsedOnceAndCancelStopsDelivery()
     {
         Host.Type();
-        string config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolveRia", "AutoCAD", Environment.UserName, "config.ini");
-        Directory.CreateDirectory(Path.GetDirectoryName(config));
-        File.WriteAllText(config, "proxy=http://proxy.test:3128\n");
-        var settings = (System.Configuration.ApplicationSettingsBase)typeof(acad_bimtools.App).Assembly
-            .GetType("acad_bimtools.Properties.Settings").GetProperty("Default").GetValue(null);
+        Host.WriteConfig("proxy=http://proxy.test:3128\n");
+        var settings = Host.Settings;
         settings["ProxyAddress"] = settings["ProxyUsername"] = settings["ProxyPassword"] = "";
         try
         {
@@ -61,6 +58,6 @@ public class AddonTests
             Assert.Contains("proxy login failed (-1)", output);
             Assert.Empty(Host.Drawing.ModelSpaceEntities());
         }
-        finally { File.Delete(config); }
+        finally { File.Delete(Host.ConfigFile); }
     }
 }

@@ -12,11 +12,9 @@ public class CadastreTests
     /// <summary>Types the lines with config.ini's catalogue set to the folder (none: the default catalogue).</summary>
     static string TypeWithCatalogue(string catalogue, params string[] lines)
     {
-        var config = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolveRia", "AutoCAD", Environment.UserName, "config.ini");
-        Directory.CreateDirectory(Path.GetDirectoryName(config));
-        if (catalogue != null) File.WriteAllText(config, "catalogue=" + catalogue + "\n");
+        if (catalogue != null) Host.WriteConfig("catalogue=" + catalogue + "\n");
         try { return Host.Type(lines); }
-        finally { File.Delete(config); }
+        finally { File.Delete(Host.ConfigFile); }
     }
 
     static long Parcel(Entity e) => Convert.ToInt64(new acad_bimtools.Cadastre.MapGenerator(null)

@@ -25,5 +25,18 @@ static class Host
         return output.ToString();
     }
 
+    /// <summary>The add-on's config.ini, where App.Initialize looks for it.</summary>
+    public static string ConfigFile => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "SolveRia", "AutoCAD", Environment.UserName, "config.ini");
+
+    public static void WriteConfig(string text)
+    {
+        Directory.CreateDirectory(Path.GetDirectoryName(ConfigFile));
+        File.WriteAllText(ConfigFile, text);
+    }
+
+    /// <summary>The add-in's saved user settings (Properties.Settings.Default).</summary>
+    public static System.Configuration.ApplicationSettingsBase Settings => (System.Configuration.ApplicationSettingsBase)typeof(acad_bimtools.App)
+        .Assembly.GetType("acad_bimtools.Properties.Settings").GetProperty("Default").GetValue(null);
+
     public static Autodesk.AutoCAD.DatabaseServices.Database Drawing => Application.DocumentManager.MdiActiveDocument.Database;
 }

@@ -7,8 +7,7 @@ public class SettingFormTests
     [Fact]
     public void LocalSettingsSavePersistsChosenScaleAndColumns()
     {
-        var settings = (System.Configuration.ApplicationSettingsBase)typeof(acad_bimtools.App).Assembly
-            .GetType("acad_bimtools.Properties.Settings").GetProperty("Default").GetValue(null);
+        var settings = Host.Settings;
         settings["Scale"] = 1.0; settings["RFloor"] = false;
         bool saved = false;
         var timer = new Timer { Interval = 50 };
