@@ -67,7 +67,7 @@ public static class Runner
     {
         var result = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
         var acad = (Autodesk.AutoCAD.Interop.AcadApplication)Application.AcadApplication;
-        var pgp = acad.Preferences.Files.SupportPath.Split(';').Select(d => Path.Combine(d, "acad.pgp")).FirstOrDefault(File.Exists);
+        var pgp = acad.Preferences.Files.FindFile("acad.pgp");
         if (pgp == null) return result;
         foreach (var l in File.ReadAllLines(pgp))
         {

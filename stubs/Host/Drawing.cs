@@ -29,7 +29,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (type == HatchPatternType.CustomDefined)
             {
                 var acad = (Interop.AcadApplication)ApplicationServices.Application.AcadApplication;
-                var file = acad.Preferences.Files.SupportPath.Split(';').Select(d => Path.Combine(d, name + ".pat")).FirstOrDefault(File.Exists);
+                var file = acad.Preferences.Files.FindFile(name + ".pat");
                 if (file == null || !File.ReadLines(file).Any(l => l.StartsWith("*") && l.Substring(1).Split(',')[0].Trim() == name))
                     throw new Runtime.Exception(Runtime.ErrorStatus.InvalidInput, "hatch pattern " + name);
             }

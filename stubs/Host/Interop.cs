@@ -17,6 +17,8 @@ namespace Autodesk.AutoCAD.Interop
     {
         /// <summary>The support path; starts as the runner's support folder (see the README).</summary>
         public string SupportPath { get; set; } = Environment.GetEnvironmentVariable("ACAD_SUPPORT") ?? Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "support");
+        /// <summary>The file of that name in the first support-path folder that holds one, else null.</summary>
+        internal string FindFile(string fileName) => SupportPath.Split(';').Select(d => Path.Combine(d, fileName)).FirstOrDefault(File.Exists);
     }
 
     public class AcadPreferences
