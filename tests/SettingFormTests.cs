@@ -27,8 +27,10 @@ public class SettingFormTests
             }
         };
         timer.Start();
-        try { Host.Type("BTSETTINGS_LOCAL"); } finally { timer.Dispose(); }
+        string output;
+        try { output = Host.Type("BTSETTINGS_LOCAL", "PLINE", "0,0", "4000,0", "4000,3000", "C", "MISTNOST", "L", "Pokoj", "1", "5,5", "LIST"); } finally { timer.Dispose(); }
         Assert.Equal(100.0, settings["Scale"]);
         Assert.Equal(true, settings["RFloor"]);
+        Assert.Contains("block \"BT_mistnost_popisek_100\"", output);
     }
 }

@@ -16,7 +16,7 @@ namespace acad_bimtools.Properties
         public double WidthFactor { get => (double)this["WidthFactor"]; set => this["WidthFactor"] = value; }
 
         [global::System.Configuration.UserScopedSetting]
-        [global::System.Configuration.DefaultSettingValue("1")]
+        [global::System.Configuration.DefaultSettingValue("50")]
         public double Scale { get => (double)this["Scale"]; set => this["Scale"] = value; }
 
         [global::System.Configuration.UserScopedSetting]

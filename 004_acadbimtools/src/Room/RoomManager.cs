@@ -525,9 +525,7 @@ namespace acad_bimtools.Room
 
                     int columnTableHeaderCount = 0;
 
-                    // Columns are inserted twice, so the table ends up wider than the data; the
-                    // first three get fixed widths and optional columns 30 times Scale.
-                    tb.InsertColumns(0, settings.Scale * 10, columns.Count + 3);
+                    // The first three columns get fixed widths and optional columns 30 times Scale.
                     tb.Columns[0].Width = settings.Scale * 11;
                     tb.Columns[1].Width = settings.Scale * 11;
                     tb.Columns[2].Width = settings.Scale * 15;
