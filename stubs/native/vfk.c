@@ -141,7 +141,6 @@ int CadastreTools_ParseVfk(const uint16_t *aVfkFileFullPath, int aUnits, int aOr
             "  <g layer=\"BT_hranice_parcel\" color=\"255,0,0\" lineweight=\"25\">\n", aUnits);
         for (int r = 0; r < nr; r++) {
             int sum = 0; double sx = 0, sy = 0;
-            memset(used, 0, nh + 1);
             for (int i = 0; i < nh; i++) used[i] = !(hps[i].n > 1 && (hps[i].par1 == pars[r].id || hps[i].par2 == pars[r].id));
             for (int first = 0; first < nh; first++) {
                 if (used[first]) continue;

@@ -25,11 +25,11 @@ namespace acad_bimtools.Cadastre.Objects
 
         public IEnumerable<Path> GetSubPaths()
         {
-            var subPaths = Regex.Split(Data ?? "", "(?=[Mm])").Where(s => s.Trim() != "").ToList();
+            var subPaths = GetSubPathSegments();
             if (subPaths.Count < 2) return Enumerable.Empty<Path>();
             // Relative subpaths start from the end of the one before, so each is written out with
             // absolute points.
-            return GetSubPathSegments().Select(sub => new Path
+            return subPaths.Select(sub => new Path
             {
                 Id = Id,
                 Style = Style,
