@@ -20,7 +20,8 @@ using Autodesk.AutoCAD.Runtime;
 public static class Runner
 {
     static readonly Dictionary<string, MethodInfo> commands = new Dictionary<string, MethodInfo>(StringComparer.OrdinalIgnoreCase);
-    static readonly Dictionary<Type, object> instances = new Dictionary<Type, object>();
+    /// <summary>Command class instances: as in the host, one per document and class.</summary>
+    static readonly Dictionary<(Document, Type), object> instances = new Dictionary<(Document, Type), object>();
     static Dictionary<string, string> aliases = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
     static IExtensionApplication app;
 
@@ -96,8 +97,8 @@ public static class Runner
         try
         {
             object target2 = null;
-            if (!method.IsStatic && !instances.TryGetValue(method.DeclaringType, out target2))
-                instances[method.DeclaringType] = target2 = Activator.CreateInstance(method.DeclaringType, true);
+            if (!method.IsStatic && !instances.TryGetValue((doc, method.DeclaringType), out target2))
+                instances[(doc, method.DeclaringType)] = target2 = Activator.CreateInstance(method.DeclaringType, true);
             method.Invoke(target2, null);
         }
         catch (TargetInvocationException e)

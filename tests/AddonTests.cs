@@ -52,6 +52,7 @@ public class AddonTests
         {
             Assert.Equal(1, AnswerProxyLogin(true, () => Host.Type("BTDETAILS", "")));
             Assert.Equal("jan", settings["ProxyUsername"]);
+            Assert.DoesNotContain("secret", (string)settings["ProxyPassword"]);
             Assert.Equal(0, AnswerProxyLogin(true, () => Host.Type("BTDETAILS", "")));
             string output = null;
             Assert.Equal(1, AnswerProxyLogin(false, () => output = Host.Type("BTDETAILS", "1,1")));

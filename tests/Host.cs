@@ -9,7 +9,12 @@ static class Host
     static bool started;
 
     /// <summary>Opens a new drawing, types the lines at the Command: prompt and returns what the program printed.</summary>
-    public static string Type(params string[] lines)
+    public static string Type(params string[] lines) => Type(true, lines);
+
+    /// <summary>Types the lines into the drawing that is open now.</summary>
+    public static string TypeMore(params string[] lines) => Type(false, lines);
+
+    static string Type(bool newDrawing, string[] lines)
     {
         var output = new StringWriter();
         var console = Console.Out;
@@ -17,7 +22,7 @@ static class Host
         try
         {
             if (!started) { Runner.Start(typeof(acad_bimtools.App).Assembly); started = true; }
-            else Application.DocumentManager.Add();
+            else if (newDrawing) Application.DocumentManager.Add();
             Editor.Input = new StringReader(string.Join("\n", lines) + "\n");
             Runner.Loop();
         }

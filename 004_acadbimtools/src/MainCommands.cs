@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Diagnostics;
 using System.IO;
 using System.Text;
@@ -84,9 +85,8 @@ namespace acad_bimtools
             var app_Preferences = acadApp.GetType().InvokeMember("Preferences", System.Reflection.BindingFlags.GetProperty, null, acadApp, null);
             var obj_prefFiles = app_Preferences.GetType().InvokeMember("Files", System.Reflection.BindingFlags.GetProperty, null, app_Preferences, null);
             string support_path = (string)obj_prefFiles.GetType().InvokeMember("SupportPath", System.Reflection.BindingFlags.GetProperty, null, obj_prefFiles, null);
-            // Appends the hatch directory only once; a plain substring test also skips it when it
-            // appears inside a longer path.
-            if (!support_path.Contains(hatch_dir))
+            // Appends the hatch directory only once, comparing whole entries without regard to case.
+            if (!support_path.Split(';').Contains(hatch_dir, StringComparer.OrdinalIgnoreCase))
             {
                 // Trailing separators are trimmed first so no empty entry is left, e.g. "a;b;"
                 // becomes "a;b;hatch".
@@ -99,7 +99,8 @@ namespace acad_bimtools
         #region COMMON
         /// <summary>
         /// Removing before adding keeps exactly one subscription, so repeated commands do not run
-        /// the generator several times per download.
+        /// the generator several times per download; the handler is static, as the host makes an
+        /// instance of this class for each document.
         /// </summary>
         private void RegisterHandler()
         {
@@ -111,7 +112,7 @@ namespace acad_bimtools
         /// Picks a generator for the delivered data type, draws it into the active document under a
         /// lock, and always deletes the downloaded and XML files afterwards.
         /// </summary>
-        public void GeneratorHandler(object sender, ExtractedFileArg e)
+        public static void GeneratorHandler(object sender, ExtractedFileArg e)
         {
             ProgressMeter meter = new ProgressMeter();
             var doc = Application.DocumentManager.MdiActiveDocument;
@@ -237,8 +238,8 @@ namespace acad_bimtools
         public void SettingLocal()
         {
             SetLocaleCulture();
-            var dlg = new Setting.SettingForm();
-            Application.ShowModalDialog(Application.MainWindow.Handle, dlg);
+            using (var dlg = new Setting.SettingForm())
+                Application.ShowModalDialog(Application.MainWindow.Handle, dlg);
         }
         #endregion
         #region ROOMS

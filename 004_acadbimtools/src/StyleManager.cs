@@ -120,16 +120,15 @@ namespace acad_bimtools
                     }
                     else
                     {
-                        using (TableStyle ts = new TableStyle())
-                        {
-                            // Cell margins are in drawing units and apply only to a newly created
-                            // style.
-                            ts.HorizontalCellMargin = 50;
-                            ts.VerticalCellMargin = 50;
+                        // The new style belongs to the transaction, which closes it at commit.
+                        TableStyle ts = new TableStyle();
+                        // Cell margins are in drawing units and apply only to a newly created
+                        // style.
+                        ts.HorizontalCellMargin = 50;
+                        ts.VerticalCellMargin = 50;
 
-                            stId = ts.PostTableStyleToDatabase(doc.Database, styleName);
-                            trans.AddNewlyCreatedDBObject(ts, true);
-                        }
+                        stId = ts.PostTableStyleToDatabase(doc.Database, styleName);
+                        trans.AddNewlyCreatedDBObject(ts, true);
                     }
                     trans.Commit();
                 }

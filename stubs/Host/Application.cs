@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 namespace Autodesk.AutoCAD.Runtime
 {
     public enum CommandFlags { Modal = 0, Transparent = 1, UsePickSet = 2, Session = 0x200000 }
-    public enum ErrorStatus { OK = 0, KeyNotFound = 20, NullObjectId = 5, InvalidInput = 3, FileNotFound = 62 }
+    public enum ErrorStatus { OK = 0, KeyNotFound = 20, NullObjectId = 5, InvalidInput = 3, FileNotFound = 62, NotApplicable = 100 }
 
     [AttributeUsage(AttributeTargets.Method)]
     public class CommandMethodAttribute : Attribute

@@ -38,7 +38,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetDatabaseDefaults() { }
         public void SetDatabaseDefaults(Database db) { }
         public virtual void TransformBy(Matrix3d m) { }
-        public void AddContext(ObjectContext context) { }
+        /// <summary>Annotation scale contexts apply to annotative objects alone: a block reference to a non-annotative block refuses one.</summary>
+        public void AddContext(ObjectContext context)
+        {
+            if (this is BlockReference br && ((BlockTableRecord)db.objects[br.BlockTableRecord.handle]).Annotative != AnnotativeStates.True)
+                throw new Runtime.Exception(Runtime.ErrorStatus.NotApplicable, "eNotApplicable");
+        }
         internal virtual IEnumerable<Point3d> KeyPoints() { yield break; }
         /// <summary>One line of the drawing listing.</summary>
         public virtual string Describe() => "";

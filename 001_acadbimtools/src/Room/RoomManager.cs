@@ -133,10 +133,10 @@ namespace acad_bimtools.Room
                     blkRec.AppendEntity(br);
                     transaction.AddNewlyCreatedDBObject(br, true);
 
-                    // When the definition is not annotative, the reference gets the current
+                    // When the definition is annotative, the reference gets the current
                     // annotation scale as a context; otherwise its scale is set from the unit
                     // conversion factor.
-                    if (roomInfoBlockDef.Annotative == AnnotativeStates.False)
+                    if (roomInfoBlockDef.Annotative == AnnotativeStates.True)
                     {
                         var contextDict = doc.Database.ObjectContextManager.GetContextCollection(annoScalesDict);
                         br.AddContext(contextDict.CurrentContext);
@@ -331,9 +331,9 @@ namespace acad_bimtools.Room
                         {
                             if (string.Equals(entity.Tag, "CISLO_MISTNOSTI"))
                             {
-                                // Labels whose number text begins with the level string count as
-                                // belonging to that level.
-                                if (entity.TextString.StartsWith(level)) 
+                                // Labels whose number text begins with the level and its dot
+                                // count as belonging to that level.
+                                if (entity.TextString.StartsWith(level + ".")) 
                                 {
                                     // Only the last two digits are taken as the room number; a
                                     // text without them is ignored.
@@ -413,7 +413,7 @@ namespace acad_bimtools.Room
                             foreach (ObjectId id in entRef.AttributeCollection)
                             {
                                 AttributeReference entity = (AttributeReference)tx.GetObject(id, OpenMode.ForRead);
-                                if (string.Equals(entity.Tag, "CISLO_MISTNOSTI") && entity.TextString.StartsWith(level))
+                                if (string.Equals(entity.Tag, "CISLO_MISTNOSTI") && entity.TextString.StartsWith(level + "."))
                                 {
                                     refsWithRoomNumbers.Add(item, entity.TextString);
                                     break;
@@ -488,7 +488,6 @@ namespace acad_bimtools.Room
                     }
 
                     int columnOffset = 0;
-                    table.InsertColumns(0, (settings.Scale * 10), roomTableColumns.Count + 3);
                     // Widths scale with the drawing, e.g. at scale 100 the number and name columns
                     // are 1100 wide, the area column 1500 and each optional column 3000.
                     table.Columns[0].Width = settings.Scale * 11;
@@ -649,10 +648,11 @@ namespace acad_bimtools.Room
                     tb.Cells[rowIndex, 1].Alignment = CellAlignment.MiddleLeft;
 
                     // Advanced only on success, so a label whose lookup throws (missing tag or
-                    // outline) gets no row, and the next label reuses that row index.
+                    // outline) gets no row but a message, and the next label reuses that row index.
                     rowIndex++;
                 } catch (System.Exception)
                 {
+                    doc.Editor.WriteMessage(String.Format("\n" + BIMTech_Common_CS.LocalizationManager.GetString("ErrRoomOutlineNotFound", '\n'), ((AttributeReference)tx.GetObject(attribData["CISLO_MISTNOSTI"], OpenMode.ForRead)).TextString));
                 }
             }
 

@@ -103,12 +103,14 @@ namespace acad_bimtools.Setting
             fonts = new List<string>();
             // Enumerates the font families installed on the machine, not the text styles in the
             // drawing.
-            InstalledFontCollection installedFontCollection = new InstalledFontCollection();
-            FontFamily[] fontFamilies = installedFontCollection.Families;
-
-            foreach (var item in fontFamilies)
+            using (InstalledFontCollection installedFontCollection = new InstalledFontCollection())
             {
-                fonts.Add(item.Name);
+                FontFamily[] fontFamilies = installedFontCollection.Families;
+
+                foreach (var item in fontFamilies)
+                {
+                    fonts.Add(item.Name);
+                }
             }
         }
 

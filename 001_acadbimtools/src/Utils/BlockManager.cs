@@ -70,6 +70,7 @@ namespace acad_bimtools.Utils
                 attrDef.WidthFactor = blockAttr.WidthFactor == 0 ? 1 : blockAttr.WidthFactor;
                 // Appending needs blokDef to be open for write.
                 blokDef.AppendEntity(attrDef);
+                blokDef.Database.TransactionManager.TopTransaction.AddNewlyCreatedDBObject(attrDef, true);
             }
         }
 

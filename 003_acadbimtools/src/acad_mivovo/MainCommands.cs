@@ -21,6 +21,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Internal;
 using Autodesk.AutoCAD.Runtime;
 using System;
+using System.Linq;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -103,9 +104,9 @@ namespace acad_mivovo
                     files,
                     null
                 );               
-                // This is a plain substring test, so repeated runs add the directory only once;
-                // e.g. "A;B;" with HatchDir "H" becomes "A;B;H".
-                if (!oldPath.Contains(hatchDir))
+                // Whole entries are compared without regard to case, so repeated runs add the
+                // directory only once; e.g. "A;B;" with HatchDir "H" becomes "A;B;H".
+                if (!oldPath.Split(';').Contains(hatchDir, StringComparer.OrdinalIgnoreCase))
                 {
                     oldPath = oldPath.TrimEnd(';') + ";" + hatchDir;
                     files.GetType().InvokeMember(
@@ -120,7 +121,8 @@ namespace acad_mivovo
         }
         /// <summary>
         /// Removing before adding keeps exactly one subscription, so running several catalogue
-        /// commands does not make GeneratorHandler run more than once per delivery.
+        /// commands does not make GeneratorHandler run more than once per delivery; the handler is
+        /// static, as the host makes an instance of this class for each document.
         /// </summary>
         private void RegisterHandler()
         {
@@ -133,7 +135,7 @@ namespace acad_mivovo
         /// stops the progress meter and removes the downloaded, XML and converted SVG files even
         /// after a failure.
         /// </summary>
-        public void GeneratorHandler(object sender, ExtractedFileArg e)
+        public static void GeneratorHandler(object sender, ExtractedFileArg e)
         {
             ProgressMeter progressMeter = new ProgressMeter();
             Document curDoc = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
@@ -294,7 +296,7 @@ namespace acad_mivovo
         public void SettingLocal()
         {
             SetLocaleCulture();
-            var s = new SettingForm();
+            using (var s = new SettingForm())
                 // The form is modal and parented to the AutoCAD main window, so the drawing is
                 // blocked until the form closes.
                 Application.ShowModalDialog(Autodesk.AutoCAD.ApplicationServices.Core.Application.MainWindow.Handle, s);

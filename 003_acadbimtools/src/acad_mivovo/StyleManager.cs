@@ -83,10 +83,11 @@ namespace acad_mivovo
                 }
                 else if (attemptNr < 20)
                 {
-                    InstalledFontCollection installedFonts = new InstalledFontCollection();
-                    FontFamily[] fontFamilies = installedFonts.Families;
+                    string familyName;
+                    using (InstalledFontCollection installedFonts = new InstalledFontCollection())
+                        familyName = installedFonts.Families[attemptNr].Name;
                     doc.Editor.WriteMessage("Could not create TextStyle " + fontName);
-                    return CreateTextStyle(doc, name, fontSize, fontFamilies[attemptNr].Name, isBold, isItalic, scale, attemptNr + 1);
+                    return CreateTextStyle(doc, name, fontSize, familyName, isBold, isItalic, scale, attemptNr + 1);
                 }
                 else
                 {
@@ -115,16 +116,14 @@ namespace acad_mivovo
                     }
                     else
                     {
-                        using (var ts = new TableStyle())
-                        {
-                            ts.HorizontalCellMargin = 50;
-                            ts.VerticalCellMargin = 50;
-                            // PostTableStyleToDatabase adds the style to the table style
-                            // dictionary under styleName and returns its id; the transaction then
-                            // registers it as a new object.
-                            tsId = ts.PostTableStyleToDatabase(doc.Database, styleName);
-                            txn.AddNewlyCreatedDBObject(ts, true);
-                        }
+                        var ts = new TableStyle();
+                        ts.HorizontalCellMargin = 50;
+                        ts.VerticalCellMargin = 50;
+                        // PostTableStyleToDatabase adds the style to the table style
+                        // dictionary under styleName and returns its id; the transaction then
+                        // registers it as a new object and closes it at commit.
+                        tsId = ts.PostTableStyleToDatabase(doc.Database, styleName);
+                        txn.AddNewlyCreatedDBObject(ts, true);
 
                     }
                     txn.Commit();

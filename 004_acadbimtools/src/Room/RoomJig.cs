@@ -57,9 +57,9 @@ namespace acad_bimtools.Room
                         ObjectId att_id = atts[ar.ObjectId];
                         var ad = (AttributeDefinition)tx.GetObject(att_id, OpenMode.ForRead);
                         ar.SetAttributeFromBlock(ad, br.BlockTransform);
-                        // Adds the definition offset to the block position; this assumes no
-                        // rotation or scale.
-                        ar.Position = ad.Position + br.Position.GetAsVector();
+                        // Places the definition through the block transform, so rotation, scale
+                        // and UCS are kept.
+                        ar.Position = ad.Position.TransformBy(br.BlockTransform);
                         ar.AdjustAlignment(br.Database);
 
                         //set field if exists
@@ -70,6 +70,7 @@ namespace acad_bimtools.Room
                             var field_n = new Field(field.GetFieldCode());
                             field_n.Evaluate();
                             ar.SetField(field_n);
+                            tx.AddNewlyCreatedDBObject(field_n, true);
                         }
                         else ar.TextString = txt;
                     }
@@ -84,6 +85,8 @@ namespace acad_bimtools.Room
             ppo.BasePoint = Point3d.Origin;
             ppo.UserInputControls = UserInputControls.NoZeroResponseAccepted;
             PromptPointResult res = prompts.AcquirePoint(ppo);
+            if (res.Status != PromptStatus.OK)
+                return SamplerStatus.Cancel;
 
             // The point is converted to UCS so it matches pos, which Update converts back.
             Point3d p = res.Value.TransformBy(ucs.Inverse());

@@ -169,10 +169,9 @@ namespace acad_bimtools.Room
                     tx.AddNewlyCreatedDBObject(blockRef, true);
 
 
-                    // A non-annotative block gets the current annotation scale as its context,
-                    // while an annotative one is scaled by its unit factor; the mapping stays as
-                    // the code has it.
-                    if (tagBlock.Annotative == AnnotativeStates.False)
+                    // An annotative block gets the current annotation scale as its context,
+                    // while a non-annotative one is scaled by its unit factor.
+                    if (tagBlock.Annotative == AnnotativeStates.True)
                     {
                         ObjectContextManager ocm = doc.Database.ObjectContextManager;
                         ObjectContextCollection contextCollection = ocm.GetContextCollection(annoScalesDict);
@@ -357,9 +356,9 @@ namespace acad_bimtools.Room
                         {
                             if (string.Equals(attribute.Tag, "CISLO_MISTNOSTI"))
                             {
-                                // The level test is a plain prefix match, so level "1" also
-                                // collects numbers from levels "10", "11" and so on.
-                                if (attribute.TextString.StartsWith(level))
+                                // The level is matched with its dot, so level "1" does not
+                                // collect numbers from levels "10", "11" and so on.
+                                if (attribute.TextString.StartsWith(level + "."))
                                 {
                                     // Only the last two digits count, so "2.07" yields 7 and
                                     // "2.107" yields 7 as well; a number without two trailing
@@ -436,7 +435,7 @@ namespace acad_bimtools.Room
                                 {
                                     using (AttributeReference attr = tx.GetObject(attrID, OpenMode.ForRead) as AttributeReference)
                                     {
-                                        if (string.Equals(attr.Tag, "CISLO_MISTNOSTI") && attr.TextString.StartsWith(level))
+                                        if (string.Equals(attr.Tag, "CISLO_MISTNOSTI") && attr.TextString.StartsWith(level + "."))
                                         {
                                             // Each block reference counts once, at its first
                                             // matching number attribute.
@@ -699,7 +698,7 @@ namespace acad_bimtools.Room
                 if (tb.Rows.Count <= rowOffset) tb.InsertRows(rowOffset, rowHeight, 1);
 
                 // If a row fails, for example because of a missing attribute or outline, it is
-                // skipped and rowOffset does not advance, so the next room reuses the row.
+                // skipped with a message and rowOffset does not advance, so the next room reuses the row.
                 try
                 {
                     // Designcenter insertions may contain duplicated block table entries with id references not valid anymore therefore it is problematic to work with it
@@ -743,7 +742,10 @@ namespace acad_bimtools.Room
                     tb.Cells[rowOffset, 1].Alignment = CellAlignment.MiddleLeft;
                     rowOffset += 1;
                 }
-                catch (Exception) { }
+                catch (Exception)
+                {
+                    doc.Editor.WriteMessage("\n" + LocalizationManager.GetString("ErrRoomOutlineNotFound"), ((AttributeReference)tx.GetObject(attrs["CISLO_MISTNOSTI"], OpenMode.ForRead)).TextString);
+                }
 
 
             }

@@ -4,6 +4,8 @@ using System.IO;
 using System.IO.Compression;
 using System.Collections;
 using System.Linq;
+using System.Security.Cryptography;
+using System.Text;
 using System.Windows;
 using System.Windows.Forms;
 
@@ -259,10 +261,14 @@ namespace acad_bimtools.Common
         protected override void GetCredentialsForRealm(string aResourceURI, bool aIsProxy, string aRealm, int aLastError, StringsCompletedCallback callback)
         {
             String url = aResourceURI;
-            if (url == Properties.Settings.Default.ProxyAddress && !string.IsNullOrEmpty(Properties.Settings.Default.ProxyUsername) && !string.IsNullOrEmpty(Properties.Settings.Default.ProxyPassword) && credenatialsAttemptFromSettings == 0)
+            // The saved password is kept encrypted for the current user; one that can't be decrypted
+            // (e.g. saved in clear text) is asked again.
+            String savedPassword = null;
+            try { savedPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Properties.Settings.Default.ProxyPassword), null, DataProtectionScope.CurrentUser)); } catch (Exception) { }
+            if (url == Properties.Settings.Default.ProxyAddress && !string.IsNullOrEmpty(Properties.Settings.Default.ProxyUsername) && !string.IsNullOrEmpty(savedPassword) && credenatialsAttemptFromSettings == 0)
             {
                 credenatialsAttemptFromSettings++;
-                callback.Completed(Properties.Settings.Default.ProxyUsername, Properties.Settings.Default.ProxyPassword, 0);
+                callback.Completed(Properties.Settings.Default.ProxyUsername, savedPassword, 0);
             }
             else
             {
@@ -273,7 +279,7 @@ namespace acad_bimtools.Common
                     {
                         Properties.Settings.Default.ProxyAddress = url;
                         Properties.Settings.Default.ProxyUsername = form.Username;
-                        Properties.Settings.Default.ProxyPassword = form.Password;
+                        Properties.Settings.Default.ProxyPassword = Convert.ToBase64String(ProtectedData.Protect(Encoding.UTF8.GetBytes(form.Password), null, DataProtectionScope.CurrentUser));
                         Properties.Settings.Default.Save();
                     }
                     callback.Completed(form.Username, form.Password, 0);

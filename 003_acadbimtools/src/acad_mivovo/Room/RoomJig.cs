@@ -59,10 +59,9 @@ namespace acad_mivovo.Room
                         var attDefId = atts[attRef.ObjectId];
                         var attDef = tx.GetObject(attDefId, OpenMode.ForRead) as AttributeDefinition;
                         attRef.SetAttributeFromBlock(attDef, br.BlockTransform);
-                        // The attribute is placed at its definition offset added to the new
-                        // insertion point, and AdjustAlignment then recomputes the positions of
-                        // aligned text.
-                        attRef.Position = attDef.Position + br.Position.GetAsVector();
+                        // The attribute is placed at its definition transformed by the block, and
+                        // AdjustAlignment then recomputes the positions of aligned text.
+                        attRef.Position = attDef.Position.TransformBy(br.BlockTransform);
                         attRef.AdjustAlignment(br.Database);
                         if (aField != null)
                         {
@@ -72,6 +71,7 @@ namespace acad_mivovo.Room
                             newField.Evaluate();
 
                             attRef.SetField(newField);
+                            tx.AddNewlyCreatedDBObject(newField, true);
                         }
                         else
                         {
@@ -92,6 +92,7 @@ namespace acad_mivovo.Room
                 UserInputControls = UserInputControls.NoZeroResponseAccepted
             };
             PromptPointResult ppr = prompts.AcquirePoint(options);
+            if (ppr.Status != PromptStatus.OK) return SamplerStatus.Cancel;
             // The acquired point is mapped back into UCS with the inverse matrix, which matches
             // how Update applies ucs.
             Point3d newPos = ppr.Value.TransformBy(ucs.Inverse());
