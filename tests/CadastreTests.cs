@@ -67,4 +67,21 @@ public class CadastreTests
         }
         finally { Directory.Delete(dir, true); }
     }
+
+    [Fact]
+    public void GenerateWithoutAProgressMeterDrawsPathsAndTwoNewSymbols()
+    {
+        var svg = Path.Combine(Path.GetTempPath(), "cadastre_test_" + Guid.NewGuid().ToString("N") + ".svg");
+        File.WriteAllText(svg, "<svg xmlns=\"http://www.w3.org/2000/svg\" xmlns:xlink=\"http://www.w3.org/1999/xlink\" units=\"1\"><g layer=\"BT_znacky\" color=\"0,128,0\">"
+            + "<path d=\"M0,0 L4,0 L4,3 Z\" style=\"stroke:red\"/><symbol id=\"S1\"><circle cx=\"0\" cy=\"0\" r=\"1\"/></symbol><symbol id=\"S2\"><circle cx=\"0\" cy=\"0\" r=\"2\"/></symbol>"
+            + "<use xlink:href=\"#S1\" x=\"1\" y=\"1\"/><use xlink:href=\"#S2\" x=\"2\" y=\"2\"/></g></svg>");
+        try
+        {
+            Host.Type();
+            new acad_bimtools.Cadastre.MapGenerator(new acad_bimtools.Common.ExtractedFileArg { DownloadFile = svg })
+                .Generate(Application.DocumentManager.MdiActiveDocument);
+            Assert.Equal(new[] { "Polyline", "BlockReference", "BlockReference" }, Host.Drawing.ModelSpaceEntities().Select(e => e.GetType().Name));
+        }
+        finally { File.Delete(svg); }
+    }
 }

@@ -143,8 +143,8 @@ public class MapGenerator : BaseGenerator
                     layerLocDefinitions, textStyleLocDefinitions, settings);
             // Counts gathered during preprocessing set the progress limit. Images add nothing to
             // the count, and symbols and uses are metered even when skipped.
-            pm.SetLimit(aElementCount);
-            pm.Start(LocalizationManager.GetString("GenProgress"));
+            pm?.SetLimit(aElementCount);
+            pm?.Start(LocalizationManager.GetString("GenProgress"));
             using (var tx = targetDoc.Database.TransactionManager.StartTransaction())
             using (var bt = (BlockTable)tx.GetObject(targetDoc.Database.BlockTableId, OpenMode.ForRead))
             {
@@ -229,7 +229,7 @@ public class MapGenerator : BaseGenerator
                     }
                 }
 
-            pm.MeterProgress();
+            pm?.MeterProgress();
         }
 
         foreach (var line in group.Lines)
@@ -241,9 +241,9 @@ public class MapGenerator : BaseGenerator
             }
         }
 
-        // A failing label (for example an Id that long.Parse rejects) only writes a stack trace,
-        // and the rest of that group's labels are skipped. The surrounding transaction still
-        // commits.
+        // A label whose Id is not a number is drawn without a parcel xrecord. Any other failing
+        // label only writes a stack trace, and the rest of that group's labels are skipped. The
+        // surrounding transaction still commits.
         try
         {
             foreach (var label in group.Labels)
@@ -279,9 +279,9 @@ public class MapGenerator : BaseGenerator
                         dbText.AdjustAlignment(db);
                         var addedObjectId = modelSpace.AppendEntity(dbText);
                         tx.AddNewlyCreatedDBObject(dbText, true);
-                        if (hasParcelId && label.Id != null)
-                            AddExtensionDict(tx, "parcel", addedObjectId, long.Parse(label.Id, CultureInfo.InvariantCulture));
-                        pm.MeterProgress();
+                        if (hasParcelId && long.TryParse(label.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out var parcelId))
+                            AddExtensionDict(tx, "parcel", addedObjectId, parcelId);
+                        pm?.MeterProgress();
                     }
                 }
             }
@@ -313,7 +313,7 @@ public class MapGenerator : BaseGenerator
                     record.Comments = symbol.Description;
                     record.Units = UnitsValue.Undefined;
 
-                    bt.UpgradeOpen();
+                    if (!bt.IsWriteEnabled) bt.UpgradeOpen();
                     symId = bt.Add(record);
                     tx.AddNewlyCreatedDBObject(record, true);
                     if (symbol.Paths != null)
@@ -349,7 +349,7 @@ public class MapGenerator : BaseGenerator
                 }
             }
 
-            pm.MeterProgress();
+            pm?.MeterProgress();
         }
 
         foreach (var use in group.Uses)
@@ -383,7 +383,7 @@ public class MapGenerator : BaseGenerator
                 }
             }
 
-            pm.MeterProgress();
+            pm?.MeterProgress();
         }
     }
 
@@ -553,7 +553,7 @@ public class MapGenerator : BaseGenerator
     }
 
     /// <summary>
-    /// Reads the first ';'-separated part containing "stroke" (this also matches "stroke-width"). A
+    /// Reads the first ';'-separated part whose property is "stroke" (not "stroke-width"). A
     /// null style or a malformed part ends up logged, and the method returns null, meaning "keep
     /// layer colour".
     /// </summary>
@@ -564,7 +564,7 @@ public class MapGenerator : BaseGenerator
             var styles = style.Split(';');
             foreach (var part in styles)
             {
-                if (part.IndexOf("stroke", StringComparison.OrdinalIgnoreCase) > -1)
+                if (part.Split(':')[0].Trim().Equals("stroke", StringComparison.OrdinalIgnoreCase))
                 {
                     var rgb = part.Split(':')[1].Trim();
                     if (rgb.StartsWith("#"))
@@ -752,10 +752,10 @@ public class MapGenerator : BaseGenerator
             if (targetDoc.IsNamedDrawing &&
                 lTargetPath.StartsWith(lFolderPrefix, StringComparison.OrdinalIgnoreCase))
             {
-                lCurImgFullPath = lTargetPath;
                 // The file is moved, not copied, so the original path no longer exists afterwards.
                 // Any failure here is swallowed and the original path is kept.
-                System.IO.File.Move(rImagePath, lCurImgFullPath);
+                System.IO.File.Move(rImagePath, lTargetPath);
+                lCurImgFullPath = lTargetPath;
                 // A relative path keeps the drawing and image portable together.
                 rImagePath = ".\\" + rImageName;
             }
@@ -775,7 +775,8 @@ public class MapGenerator : BaseGenerator
         var scaleX = groupScale.X * imgScale.X;
         var scaleY = groupScale.Y * imgScale.Y;
         // The image goes into the active document's database, which is not necessarily targetDoc.
-        using (var curDb = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database)
+        // The database belongs to the open document, so it is not disposed here.
+        var curDb = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument.Database;
         {
             using (var tx = curDb.TransactionManager.StartTransaction())
             {
@@ -818,6 +819,7 @@ public class MapGenerator : BaseGenerator
                         }
                         catch
                         {
+                            imageDef.Dispose();
                             return
                                 false; // this will prevent further exceptions if image file missing for some reason
                         }
