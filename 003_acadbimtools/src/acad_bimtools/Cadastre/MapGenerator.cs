@@ -235,8 +235,8 @@ namespace acad_bimtools.Cadastre
 
                 // The limit is the total of paths, labels, symbols, uses and lines; lines and
                 // empty labels are counted but never metered.
-                pm.SetLimit(elementCount);
-                pm.Start(LocalizationManager.GetString("GenProgress"));
+                pm?.SetLimit(elementCount);
+                pm?.Start(LocalizationManager.GetString("GenProgress"));
                 // All vector entities and symbol blocks share this one transaction; an exception
                 // that escapes ProcessGroup ends the using blocks before Commit, so none of that
                 // content is kept.
@@ -310,7 +310,7 @@ namespace acad_bimtools.Cadastre
                     }
                 }
 
-                pm.MeterProgress();
+                pm?.MeterProgress();
             }
 
             foreach (var line in group.Lines)
@@ -324,8 +324,9 @@ namespace acad_bimtools.Cadastre
                 }
             }
 
-            // An exception in any label, such as a non-numeric Id failing Int64.Parse, stops the
-            // remaining labels of this group only; symbols and uses below still run.
+            // A label whose Id is not a number is drawn without a parcel number. Any other
+            // exception in a label stops the remaining labels of this group only; symbols and uses
+            // below still run.
             try
             {
                 foreach (var label in group.Labels)
@@ -369,13 +370,13 @@ namespace acad_bimtools.Cadastre
 
                             // The parcel number is parsed with the invariant culture, so an Id
                             // like "1234" becomes 1234 whatever the system locale.
-                            if (copyParcelIdIntoBuildingDataDict && label.Id != null)
+                            if (copyParcelIdIntoBuildingDataDict && Int64.TryParse(label.Id, NumberStyles.Integer, CultureInfo.InvariantCulture, out long parcelId))
                             {
-                                AddExtensionDict(tx, "parcel", textEntId, Int64.Parse(label.Id, CultureInfo.InvariantCulture));
+                                AddExtensionDict(tx, "parcel", textEntId, parcelId);
                             }
                                 
 
-                            pm.MeterProgress();
+                            pm?.MeterProgress();
                         }
                     }
                 }
@@ -409,8 +410,8 @@ namespace acad_bimtools.Cadastre
                         btr.Units = UnitsValue.Undefined;
 
                         // The block table was opened read-only by Generate, so it is raised to
-                        // write before the new block is added.
-                        bt.UpgradeOpen();
+                        // write before the first new block is added.
+                        if (!bt.IsWriteEnabled) bt.UpgradeOpen();
                         bt.Add(btr);
                         tx.AddNewlyCreatedDBObject(btr, true);
 
@@ -463,7 +464,7 @@ namespace acad_bimtools.Cadastre
 
                 }
                 // One meter step per symbol, whether its block was created or reused.
-                pm.MeterProgress();
+                pm?.MeterProgress();
             }
 
             foreach (var use in group.Uses)
@@ -486,7 +487,7 @@ namespace acad_bimtools.Cadastre
                 }
 
 
-                pm.MeterProgress();
+                pm?.MeterProgress();
             }
         }
     
@@ -675,8 +676,8 @@ namespace acad_bimtools.Cadastre
 
         /// <summary>
         /// Reads the stroke color from a CSS-like style string such as "fill:none;stroke:#FF8000",
-        /// which gives RGB 255, 128, 0; the first part containing "stroke" anywhere is the one
-        /// used.
+        /// which gives RGB 255, 128, 0; the first part whose property is "stroke" (not
+        /// "stroke-width") is the one used.
         /// </summary>
         private Color GetColorFromStyle(string style)
         {
@@ -685,7 +686,7 @@ namespace acad_bimtools.Cadastre
                 var styles = style.Split(';');
                 foreach (var st in styles)
                 {
-                    if (st.IndexOf("stroke", StringComparison.OrdinalIgnoreCase) > -1)
+                    if (st.Split(':')[0].Trim().Equals("stroke", StringComparison.OrdinalIgnoreCase))
                     {
                         // The text after the first colon is the value; a part without a colon
                         // throws, and the catch below turns that into null.
@@ -944,8 +945,8 @@ namespace acad_bimtools.Cadastre
             var totalScaleY = groupScale.Y * imageScale.Y;
 
             // The image goes into the database of the active document, not necessarily targetDoc.
+            // The database belongs to the open document, so it is not disposed here.
             var db = Application.DocumentManager.MdiActiveDocument.Database;
-            using (db)
             using (Transaction tx = db.TransactionManager.StartTransaction())
             {
                 RasterImageDef imgDef;
@@ -994,12 +995,13 @@ namespace acad_bimtools.Cadastre
 
                         try
                         {
-                            // A file that cannot be loaded ends with false before Commit, so the
-                            // new definition is discarded with the uncommitted transaction.
+                            // A file that cannot be loaded ends with false before Commit; the new
+                            // definition, not yet in the database, is disposed.
                             ird.Load();
                         }
                         catch
                         {
+                            ird.Dispose();
                             return false;
                         }
 
