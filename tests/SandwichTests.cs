@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using Autodesk.AutoCAD.ApplicationServices;
 using Xunit;
 
@@ -19,5 +21,23 @@ public class SandwichTests
 
         var files = ((Autodesk.AutoCAD.Interop.AcadApplication)Application.AcadApplication).Preferences.Files;
         Assert.Single(files.SupportPath.Split(';'), d => d == SolveRia_Common_CS.Settings.Instance.HatchDir);
+    }
+
+    [Fact]
+    public void AtScale50TheThicknessColumnEndsOneNameWidthRightOfTheNames()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "sandwich_test_" + Guid.NewGuid().ToString("N"));
+        var sandwiches = Path.Combine(dir, "sandwiches");
+        Directory.CreateDirectory(sandwiches);
+        try
+        {
+            foreach (var f in Directory.GetFiles(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "resources", "catalogue", "sandwiches")))
+                File.WriteAllText(Path.Combine(sandwiches, Path.GetFileName(f)), File.ReadAllText(f).Replace("<Scale>25</Scale>", "<Scale>50</Scale>"));
+            Host.WriteConfig("catalogue=" + dir + "\n");
+            string output = Host.Type("BTSANDWICHES", "0,0", "LIST");
+            Assert.Contains("MText layer \"BT_Popis_konstrukce\" \"Insulation\" at (1100,400,0) height 100", output);
+            Assert.Contains("MText layer \"BT_Popis_konstrukce\" \"250 mm\" at (2000,600,0) height 100", output);
+        }
+        finally { File.Delete(Host.ConfigFile); Directory.Delete(dir, true); }
     }
 }

@@ -298,7 +298,7 @@ namespace acad_bimtools.Sandwich
                                 attDef0.Tag = "SOUCINITEL_U";
 
                                 // default value
-                                attDef0.TextString = $"U = {sandwichObjects.UValue} W.m²/K";
+                                attDef0.TextString = $"U = {sandwichObjects.UValue} W/(m².K)";
 
                                 attDef0.Height = txtHeight;
                                 attDef0.WidthFactor = settings.WidthFactor;
@@ -405,9 +405,9 @@ namespace acad_bimtools.Sandwich
                                 {
                                     mText.Contents = $"{materials[i].Width} mm";
                                     mText.Attachment = AttachmentPoint.MiddleRight;
-                                    // maxLen already includes Scale and is multiplied by koef
-                                    // again, so the column offset grows with the square of Scale.
-                                    mText.Location = new Point3d(maxLen * koef + krXShift + txtHeight + txtHeight / 2, maxYDraw, 0.0);
+                                    // maxLen already includes Scale, so the column offset grows
+                                    // with Scale like the rest of the block.
+                                    mText.Location = new Point3d(maxLen + krXShift + txtHeight + txtHeight / 2, maxYDraw, 0.0);
                                     mText.TextStyleId = textStyleId;
                                     mText.TextHeight = txtHeight;
                                     mText.LayerId = matLayerKrat;
