@@ -17,4 +17,21 @@ public class StartTests
         Assert.Contains("macro \"Cadastral Maps\" ^C^C_BTCADASTRE", output);
         Assert.Contains("ribbon \"Katastrální mapy\" -> ^C^C_BTCADASTRE", output);
     }
+
+    [Fact]
+    public void NextStartKeepsWhatFollowsTheAliasBlockAndRewritesOnlyTheBlock()
+    {
+        Host.Type();
+        string file = Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "support", "acad.pgp");
+        string pgp = File.ReadAllText(file);
+        try
+        {
+            File.AppendAllText(file, "XX,        *LIST\n");
+            var writeAliases = typeof(acad_bimtools.App).GetMethod("ReloadLocalization", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            writeAliases.Invoke(acad_bimtools.App.mainApp, null);
+            writeAliases.Invoke(acad_bimtools.App.mainApp, null);
+            Assert.Equal(pgp.Insert(pgp.IndexOf("; SolveRia localized aliases"), "XX,        *LIST\n"), File.ReadAllText(file));
+        }
+        finally { File.WriteAllText(file, pgp); }
+    }
 }

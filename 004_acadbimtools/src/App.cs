@@ -206,6 +206,7 @@ namespace acad_bimtools
             }
             catch (System.Exception ex)
             {
+                Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + pth + ": " + ex.Message);
             }
         }
 
@@ -497,7 +498,7 @@ namespace acad_bimtools
                     }
                     catch (System.Exception e)
                     {
-                        Console.WriteLine(e);
+                        Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + e.Message);
                     }
 
                     #region MENU_LANG
@@ -789,9 +790,8 @@ namespace acad_bimtools
             }
             catch (System.Exception e)
             {
-                Console.WriteLine(e);
+                Application.DocumentManager.MdiActiveDocument?.Editor.WriteMessage("\n" + e.Message);
             }
-            Application.LoadPartialMenu(fileResourcesPath);
         }
 
         private string getShortBrandSuffix(string brand)

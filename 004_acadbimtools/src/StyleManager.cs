@@ -93,12 +93,15 @@ namespace acad_bimtools
                 //again with work-around
                 else if (attemptNr < 20)
                 {
-                    System.Drawing.Text.InstalledFontCollection col = new System.Drawing.Text.InstalledFontCollection();
-                    var ff = col.Families;
+                    string familyName;
+                    using (System.Drawing.Text.InstalledFontCollection col = new System.Drawing.Text.InstalledFontCollection())
+                    {
+                        familyName = col.Families[attemptNr].Name;
+                    }
                     doc.Editor.WriteMessage("Could not create TextStyle " + fontName);
                     // The attempt number doubles as the font index, so families 2 to 19 are tried
                     // in turn.
-                    return CreateTextStyle(doc, name, fontSize, ff[attemptNr].Name, isBold, isItalic, scale, attemptNr + 1);
+                    return CreateTextStyle(doc, name, fontSize, familyName, isBold, isItalic, scale, attemptNr + 1);
                 }
                 throw new System.Exception("Could not create TextStyle " + fontName);
             }
