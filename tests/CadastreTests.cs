@@ -36,6 +36,58 @@ public class CadastreTests
         Assert.Contains(SolveRia_Common_CS.LocalizationManager.GetString("MsgCadastreDone"), output);
         var parcels = Host.Drawing.ModelSpaceEntities().Where(e => e.Layer == "BT_hranice_parcel" || e.Layer == "BT_text_parcel");
         Assert.Equal(new long[] { 1001, 1001, 1002, 1001, 1002 }, parcels.Select(Parcel));
+
+        // A second map with its terrain in the same drawing: both terrains' materials stay in the drawing's material dictionary.
+        TypeWithCatalogue(null, "KATASTR", "KATASTR");
+        using (var tr = Host.Drawing.TransactionManager.StartTransaction())
+        {
+            var materials = (DBDictionary)tr.GetObject(Host.Drawing.MaterialDictionaryId, OpenMode.ForRead);
+            var meshes = Host.Drawing.ModelSpaceEntities().OfType<PolyFaceMesh>().ToList();
+            Assert.Equal(2, meshes.Count);
+            Assert.All(meshes, m => Assert.True(materials.Contains(m.MaterialId)));
+        }
+
+        // Arcs of the path data: a large one sweeps 300 degrees, not 60; radii too small for the chord give a half circle.
+        var arc = new acad_bimtools.Cadastre.Objects.ArcParams { Rx = 10, Ry = 10, LargeArc = true, Sweep = true };
+        arc.CalculateBulge(new acad_bimtools.Cadastre.Objects.Point(0, 0), new acad_bimtools.Cadastre.Objects.Point(10, 0));
+        Assert.Equal(Math.Tan(Math.PI * 300 / 180 / 4), arc.Bulge, 9);
+        arc = new acad_bimtools.Cadastre.Objects.ArcParams { Rx = 2, Ry = 2, Sweep = true };
+        arc.CalculateBulge(new acad_bimtools.Cadastre.Objects.Point(0, 0), new acad_bimtools.Cadastre.Objects.Point(10, 0));
+        Assert.Equal(1, arc.Bulge, 9);
+    }
+
+    [Fact]
+    public void MapsOfOneSizeOrInAnArchivesSubfolderAreAllDrawnAtTheirDecimalOffsetsOverALongPointFile()
+    {
+        var dir = Path.Combine(Path.GetTempPath(), "cadastre_test_" + Guid.NewGuid().ToString("N"));
+        string cadastre = Path.Combine(dir, "cadastre"), packed = Path.Combine(dir, "packed", "west");
+        Directory.CreateDirectory(cadastre);
+        Directory.CreateDirectory(packed);
+        string Map(int id) => "<svg xmlns=\"http://www.w3.org/2000/svg\" units=\"1\" viewBox=\"0 0 100 100\"><g layer=\"BT_hranice_parcel\" color=\"255,0,0\">" +
+            "<path id=\"" + id + "\" d=\"M10,10 L20,10 L20,20 Z\" style=\"stroke:#ff0000\"/></g></svg>";
+        var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
+        string terrain = Path.Combine(SolveRia_Common_CS.Settings.Instance.FilesDir, "4a3fa9f53a7a8da7afe9f4ffa5b94620.txt");
+        try
+        {
+            File.WriteAllText(Path.Combine(cadastre, "north.svg"), Map(3001));
+            File.WriteAllText(Path.Combine(cadastre, "south.svg"), Map(3002));
+            File.WriteAllText(Path.Combine(packed, "west.svg"), Map(3003));
+            File.WriteAllText(Path.Combine(packed, "west.transform"), "100.5,200.25");
+            System.IO.Compression.ZipFile.CreateFromDirectory(Path.GetDirectoryName(packed), Path.Combine(cadastre, "west.zip"));
+            // 32770 terrain points: the five of the sample, surveyed again and again (as many distinct ones take minutes to triangulate here).
+            File.WriteAllLines(Path.Combine(cadastre, Path.GetFileName(terrain)), Enumerable.Repeat(new[] { "500,300,250", "600,300,252", "600,360,255", "500,360,251", "550,330,258" }, 6554).SelectMany(p => p));
+            System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
+            string output = TypeWithCatalogue(dir, "BTCADASTRE", "LIST");
+            Assert.Equal(new long[] { 3001, 3002, 3003 }, Host.Drawing.ModelSpaceEntities().Where(e => e.Layer == "BT_hranice_parcel").Select(Parcel).OrderBy(id => id));
+            Assert.Contains("closed 3 vertices (110.5,210.25) (120.5,210.25) (120.5,220.25)", output);
+            Assert.Equal(3, output.Split('\n').Count(l => l.Contains("PolyFaceMesh layer \"0\" 5 vertices 4 faces [")));
+        }
+        finally
+        {
+            System.Threading.Thread.CurrentThread.CurrentCulture = culture;
+            Directory.Delete(dir, true);
+            File.Delete(terrain);
+        }
     }
 
     [Fact]

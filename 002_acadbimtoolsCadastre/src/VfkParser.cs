@@ -28,7 +28,7 @@ namespace acad_bimtools.Cadastre
             if (vfkFile.Parameters != null)
             {
                 var unitsParam = vfkFile.Parameters["units"];
-                Int32.TryParse(unitsParam, out units);
+                if (!Int32.TryParse(unitsParam, out units)) units = 1;
 
                 var originParam = vfkFile.Parameters["origin"];
                 // Only the exact string "1" centres the origin; any other value, including null,

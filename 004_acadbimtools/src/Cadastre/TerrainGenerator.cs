@@ -21,8 +21,9 @@ namespace acad_bimtools.Cadastre
 
         /// <summary>
         /// Builds a polyface mesh in model space from a comma-separated X,Y,Z point file,
-        /// triangulated in plan, with an optional texture. Returns false on any exception; the
-        /// transaction then aborts and nothing is kept.
+        /// triangulated in plan, with an optional texture; a terrain of more than 32767 vertices
+        /// goes on in further meshes. Returns false on any exception; the transaction then aborts
+        /// and nothing is kept.
         /// </summary>
         public bool Generate(string fileName, string texturePath, TextureImageInfo textureImageInfo)
         {
@@ -37,6 +38,7 @@ namespace acad_bimtools.Cadastre
                     PolyFaceMesh pMesh = new PolyFaceMesh();
                     blockTableRecord.AppendEntity(pMesh);
                     tr.AddNewlyCreatedDBObject(pMesh, true);
+                    List<PolyFaceMesh> meshes = new List<PolyFaceMesh> { pMesh };
 
                     // Get Points from File
                     List<Point3d> points = GetPointsFromFile(fileName).ToList();
@@ -44,13 +46,14 @@ namespace acad_bimtools.Cadastre
                     // Triangulate points
                     //Get Points set for triangulate data
                     List<PolyFaceMeshVertex> vertices = new List<PolyFaceMeshVertex>();
-                    // Maps each point to its 1-based mesh vertex index, which face records
-                    // require.
+                    // Maps each point to its 1-based vertex index in the current mesh, which face
+                    // records require.
                     Dictionary<Point3d, short> vertexIndexMap = new Dictionary<Point3d, short>();
 
-                    // A short index limits the mesh to 32767 vertices; more would overflow it.
+                    // A short index limits a mesh to 32767 vertices; the points of a longer file
+                    // are added below with the faces that use them.
                     short vertexIndex = 1;
-                    foreach (var point in points)
+                    foreach (var point in points.Count > short.MaxValue ? new List<Point3d>() : points)
                     {
                         // Add Vertex                
                         PolyFaceMeshVertex vertex = new PolyFaceMeshVertex(point);
@@ -74,6 +77,26 @@ namespace acad_bimtools.Cadastre
                         Point3d p2 = new Point3d(triangle.Vertices[1].Position[0], triangle.Vertices[1].Position[1], points.First(p => p.X == triangle.Vertices[1].Position[0] && p.Y == triangle.Vertices[1].Position[1]).Z);
                         Point3d p3 = new Point3d(triangle.Vertices[2].Position[0], triangle.Vertices[2].Position[1], points.First(p => p.X == triangle.Vertices[2].Position[0] && p.Y == triangle.Vertices[2].Position[1]).Z);
 
+                        // Corners not yet in the mesh are added to it, and a face whose vertices
+                        // would not fit in 32767 starts a further mesh.
+                        Point3d[] corners = { p1, p2, p3 };
+                        if (vertexIndexMap.Count + corners.Count(p => !vertexIndexMap.ContainsKey(p)) > short.MaxValue)
+                        {
+                            meshes.Add(pMesh = new PolyFaceMesh());
+                            blockTableRecord.AppendEntity(pMesh);
+                            tr.AddNewlyCreatedDBObject(pMesh, true);
+                            vertexIndexMap.Clear();
+                        }
+                        foreach (var point in corners.Where(p => !vertexIndexMap.ContainsKey(p)))
+                        {
+                            // Add Vertex
+                            PolyFaceMeshVertex vertex = new PolyFaceMeshVertex(point);
+                            vertices.Add(vertex);
+                            pMesh.AppendVertex(vertex);
+                            tr.AddNewlyCreatedDBObject(vertex, true);
+                            vertexIndexMap[point] = (short)(vertexIndexMap.Count + 1);
+                        }
+
                         // Each face is an array of 3 vertex indexes
                         FaceRecord face = new FaceRecord(vertexIndexMap[p1], vertexIndexMap[p2], vertexIndexMap[p3], 0);
                         pMesh.AppendFaceRecord(face);
@@ -88,6 +111,8 @@ namespace acad_bimtools.Cadastre
                         double xScale, yScale, offsetX, offsetY;
                         CalculateTextureScalesAndOffsets(points, texturePath, textureImageInfo, out xScale, out yScale, out offsetX, out offsetY);
                         ApplyTexture(pMesh, texturePath, textureImageInfo.RotationAngleRad, xScale, yScale, offsetX, offsetY);
+                        // The further meshes of the terrain share its material.
+                        foreach (var mesh in meshes) mesh.MaterialId = pMesh.MaterialId;
                     }
 
 
@@ -273,8 +298,9 @@ namespace acad_bimtools.Cadastre
 
                 // Add material to material dictionary
                 DBDictionary matDict = (DBDictionary)tr.GetObject(db.MaterialDictionaryId, OpenMode.ForWrite);
-                // SetAt under a fixed name replaces any existing entry of that name in the
-                // material dictionary.
+                // SetAt would replace (and erase) an earlier terrain's material of the same name,
+                // so a further one is numbered: TerrainTextureMaterial2, 3, ...
+                for (int n = 2; matDict.Contains(mat.Name); n++) mat.Name = "TerrainTextureMaterial" + n;
                 ObjectId matId = matDict.SetAt(mat.Name, mat);
                 tr.AddNewlyCreatedDBObject(mat, true);
 

@@ -11,7 +11,7 @@ namespace acad_bimtools.Cadastre
 
         /// <summary>
         /// Passes the downloaded file to the native parser; units defaults to 1 and origin to false
-        /// unless parameters are present.
+        /// unless the parameters give them.
         /// </summary>
         public bool CreateSvg(ExtractedFileArg vfkFile)
         {
@@ -23,8 +23,8 @@ namespace acad_bimtools.Cadastre
             if (vfkFile.Parameters != null)
             {
                 var unitsStr = vfkFile.Parameters["units"];
-                // On a missing or non-numeric value TryParse sets iUnits to 0, not back to 1.
-                int.TryParse(unitsStr, out iUnits);
+                // A missing or non-numeric value keeps the default of 1.
+                if (!int.TryParse(unitsStr, out iUnits)) iUnits = 1;
 
                 var origin = vfkFile.Parameters["origin"];
                 // Only the exact text "1" turns on origin at centre.

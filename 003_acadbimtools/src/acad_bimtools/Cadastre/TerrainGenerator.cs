@@ -1,9 +1,10 @@
 /*
  * Builds a polyface mesh in model space from a file of comma-separated X,Y,Z points. The points
  * become mesh vertices, and a 2D Delaunay triangulation of their X,Y positions gives the faces.
- * Each triangle corner is matched back to its elevation and its 1-based vertex index. When texture
- * info is given, scales come from the point extent and the image's pixel size, and offsets come
- * from the texture's bottom-left corner. A planar-mapped material is then created and assigned to
+ * Each triangle corner is matched back to its elevation and its 1-based vertex index; a terrain
+ * of more than 32767 vertices goes on in further meshes. When texture info is given, scales come
+ * from the point extent and the image's pixel size, and offsets come from the texture's
+ * bottom-left corner. A planar-mapped material is then created and assigned to
  * the mesh. Any exception in Generate leaves its transaction uncommitted and makes it return
  * false.
  */
@@ -50,20 +51,23 @@ namespace acad_bimtools.Cadastre
                     // added to model space and to the transaction before any vertex is added.
                     btr.AppendEntity(pMesh);
                     tx.AddNewlyCreatedDBObject(pMesh, true);
+                    List<PolyFaceMesh> meshes = new List<PolyFaceMesh> { pMesh };
 
                     // The points are read into a list once, because the list is enumerated again
                     // for triangulation, for the elevation lookup and for the extents.
                     var points = GetPointsFromFile(fileName).ToList();
 
                     List<PolyFaceMeshVertex> faceVertices = new List<PolyFaceMeshVertex>();
-                    // Points are keyed by their exact coordinates. A point that appears twice in
-                    // the file maps to the index of its last occurrence.
+                    // Points are keyed by their exact coordinates, and map to their vertex number
+                    // in the current mesh. A point that appears twice in the file maps to the index
+                    // of its last occurrence.
                     Dictionary<Autodesk.AutoCAD.Geometry.Point3d, Int16> pointIndexes = new Dictionary<Autodesk.AutoCAD.Geometry.Point3d, Int16>();
 
                     // Vertex numbers start at 1, as face records expect. Because they are Int16,
-                    // the mesh can address at most 32767 vertices.
+                    // a mesh can address at most 32767 vertices; the points of a longer file are
+                    // added below with the faces that use them.
                     Int16 i = 1;
-                    foreach (Autodesk.AutoCAD.Geometry.Point3d pt in points)
+                    foreach (Autodesk.AutoCAD.Geometry.Point3d pt in points.Count > Int16.MaxValue ? new List<Point3d>() : points)
                     {
                         PolyFaceMeshVertex pfmVertex = new PolyFaceMeshVertex(pt);
                         faceVertices.Add(pfmVertex);
@@ -87,6 +91,25 @@ namespace acad_bimtools.Cadastre
                             Point3d b = new Point3d(triangle.Vertices[1].Position[0], triangle.Vertices[1].Position[1], points.First(p => p.X == triangle.Vertices[1].Position[0] && p.Y == triangle.Vertices[1].Position[1]).Z);
                             Point3d c = new Point3d(triangle.Vertices[2].Position[0], triangle.Vertices[2].Position[1], points.First(p => p.X == triangle.Vertices[2].Position[0] && p.Y == triangle.Vertices[2].Position[1]).Z);
 
+                            // Corners not yet in the mesh are added to it, and a face whose
+                            // vertices would not fit in 32767 starts a further mesh.
+                            Point3d[] corners = { a, b, c };
+                            if (pointIndexes.Count + corners.Count(pt => !pointIndexes.ContainsKey(pt)) > Int16.MaxValue)
+                            {
+                                meshes.Add(pMesh = new PolyFaceMesh());
+                                btr.AppendEntity(pMesh);
+                                tx.AddNewlyCreatedDBObject(pMesh, true);
+                                pointIndexes.Clear();
+                            }
+                            foreach (Point3d pt in corners.Where(pt => !pointIndexes.ContainsKey(pt)))
+                            {
+                                PolyFaceMeshVertex pfmVertex = new PolyFaceMeshVertex(pt);
+                                faceVertices.Add(pfmVertex);
+                                pMesh.AppendVertex(pfmVertex);
+                                tx.AddNewlyCreatedDBObject(pfmVertex, true);
+                                pointIndexes[pt] = (Int16)(pointIndexes.Count + 1);
+                            }
+
                             // A fourth index of 0 leaves that slot unused, which makes the face a
                             // triangle.
                             FaceRecord face = new FaceRecord(pointIndexes[a], pointIndexes[b], pointIndexes[c], 0);
@@ -101,6 +124,8 @@ namespace acad_bimtools.Cadastre
                     {
                         CalculateTextureScalesAndOffsets(points, texturePath, textureImageInfo, out var xScale, out var yScale, out var offsetX, out var offsetY);
                         ApplyTexture(pMesh, texturePath, textureImageInfo.RotationAngleRad, xScale, yScale, offsetX, offsetY);
+                        // The further meshes of the terrain share its material.
+                        foreach (PolyFaceMesh m in meshes) m.MaterialId = pMesh.MaterialId;
                     }
 
                     tx.Commit();
@@ -262,9 +287,11 @@ namespace acad_bimtools.Cadastre
                 MaterialDiffuseComponent diffuseComponent = new MaterialDiffuseComponent(new MaterialColor(), materialMap);
                 material.Diffuse = diffuseComponent;
 
-                // Because the name is fixed, every textured terrain uses the same key, and SetAt
-                // replaces any material already stored under it.
-                ObjectId materialId = ((DBDictionary)tr.GetObject(acCurDb.MaterialDictionaryId, OpenMode.ForWrite)).SetAt(material.Name, material);
+                // SetAt would replace (and erase) an earlier terrain's material of the same name, so
+                // a further one is numbered: TerrainTextureMaterial2, 3, ...
+                DBDictionary materials = (DBDictionary)tr.GetObject(acCurDb.MaterialDictionaryId, OpenMode.ForWrite);
+                for (int n = 2; materials.Contains(material.Name); n++) material.Name = "TerrainTextureMaterial" + n;
+                ObjectId materialId = materials.SetAt(material.Name, material);
                 tr.AddNewlyCreatedDBObject(material, true);
 
                 // Assign the material to the mesh

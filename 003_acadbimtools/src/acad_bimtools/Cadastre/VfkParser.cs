@@ -19,7 +19,7 @@ namespace acad_bimtools.Cadastre
             bool originAtZero = false;
             if (vfkFile.Parameters != null)
             {
-                int.TryParse(vfkFile.Parameters["units"], out units);
+                if (!int.TryParse(vfkFile.Parameters["units"], out units)) units = 1;
                 // Only the exact value "1" sets the origin-at-centre flag; any other value leaves
                 // it false.
                 originAtZero = (vfkFile.Parameters["origin"] == "1");

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
+using System.Globalization;
 using System.Collections;
 using System.Linq;
 using System.Windows;
@@ -83,16 +84,18 @@ namespace acad_bimtools.Common
             iExtractedFiles = new List<String>();
             List<String> localExtractedFiles = new List<String>();
 
-            IEnumerable<String> downloadedFiles = Directory.EnumerateFiles(downloadedFilePath, "*", SearchOption.AllDirectories).Select(Path.GetFileName);
+            IEnumerable<String> downloadedFiles = Directory.EnumerateFiles(downloadedFilePath, "*", SearchOption.AllDirectories);
 
-            foreach (String s in downloadedFiles)
+            foreach (String downloadedFile in downloadedFiles)
             {
+                // A file from a subfolder of the download is copied from where it is, under its bare name.
+                String s = Path.GetFileName(downloadedFile);
                 try
                 {
                     if (s.EndsWith(".pat"))
                     {
-                        localExtractedFiles.Add(Settings.Instance.FilesDir + s);
-                        FileCopy(Path.Combine(downloadedFilePath, s), Path.Combine(Settings.Instance.HatchDir, s));
+                        FileCopy(downloadedFile, Path.Combine(Settings.Instance.HatchDir, s));
+                        localExtractedFiles.Add(Settings.Instance.HatchDir + s);
                     }
                     else if (s.EndsWith(".vfk"))
                     {
@@ -100,8 +103,8 @@ namespace acad_bimtools.Common
                     }
                     else
                     {
+                        FileCopy(downloadedFile, Path.Combine(Settings.Instance.FilesDir, s));
                         localExtractedFiles.Add(Settings.Instance.FilesDir + s);
-                        FileCopy(Path.Combine(downloadedFilePath, s), Path.Combine(Settings.Instance.FilesDir, s));
                     }
                    
                 }
@@ -142,8 +145,8 @@ namespace acad_bimtools.Common
                 transfrom = new Point2D();
                 try
                 {
-                    transfrom.X = Double.Parse(parts[0]);
-                    transfrom.Y = Double.Parse(parts[1]);
+                    transfrom.X = Double.Parse(parts[0], CultureInfo.InvariantCulture);
+                    transfrom.Y = Double.Parse(parts[1], CultureInfo.InvariantCulture);
                 } catch (Exception)
                 {
                     transfrom.X = Double.Parse(parts[0].Replace('.', ','));
@@ -154,8 +157,8 @@ namespace acad_bimtools.Common
             {
                 Console.WriteLine("ParseTransformation - 6 parts");
                 transfrom = new Point2D();
-                transfrom.X = Double.Parse(parts[4]);
-                transfrom.Y = Double.Parse(parts[5]);
+                transfrom.X = Double.Parse(parts[4], CultureInfo.InvariantCulture);
+                transfrom.Y = Double.Parse(parts[5], CultureInfo.InvariantCulture);
             }
 
             return transfrom;
@@ -179,12 +182,13 @@ namespace acad_bimtools.Common
                     var downloadedFile = GetExtractedFiles().Where(x => x.EndsWith(".svg"));
                     var downloadedPng = GetExtractedFiles().Where(x => x.EndsWith(".png") || x.EndsWith(".jpg"));
 
-                    Dictionary<long, string> lstDownloads = new Dictionary<long, string>();
+                    // Maps of the same size are all kept, in the order they came.
+                    List<KeyValuePair<long, string>> lstDownloads = new List<KeyValuePair<long, string>>();
                     foreach (var item in downloadedFile)
                     {
                         FileInfo fi = new FileInfo(item);
                         long cadastreSize = fi.Length;
-                        lstDownloads.Add(cadastreSize, item);
+                        lstDownloads.Add(new KeyValuePair<long, string>(cadastreSize, item));
                     }
 
                     var y = 0;
@@ -233,7 +237,7 @@ namespace acad_bimtools.Common
                         }
                     }
 
-                    foreach (var vfk in Directory.GetFiles(aPath, "*.vfk"))
+                    foreach (var vfk in Directory.GetFiles(aPath, "*.vfk", SearchOption.AllDirectories))
                         RaiseEvent(new ExtractedFileArg { AppToolType = AppToolType.Vfk, DownloadFile = vfk, UpdateZoom = true });
                 }
                 else if (catalogue == AddonCommand.CADDetails)
