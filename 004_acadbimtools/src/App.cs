@@ -141,9 +141,9 @@ namespace acad_bimtools
             //Since PGP files both reside in ACAD.EXE.PATH and the Support File Search Path. 
             //Ref: https://forums.autodesk.com/t5/customization-and-developers-forum/pgp-not-loading-completely/td-p/4123921
 
-            String[] Paths = supportPath.Split(new Char[] { ';' });
+            String[] paths = supportPath.Split(new Char[] { ';' });
 
-            foreach (String directory in Paths)
+            foreach (String directory in paths)
             {
                 var fileName = GetPGPAliasesFileName();
                 var filePath = directory + System.IO.Path.DirectorySeparatorChar + fileName;
@@ -160,21 +160,21 @@ namespace acad_bimtools
         {
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
 
-            System.Text.Encoding enc1250 = System.Text.Encoding.GetEncoding(1252, System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback); ;
-            using (StreamReader streamReader = new StreamReader(pth, enc1250))
+            System.Text.Encoding encoding = System.Text.Encoding.GetEncoding(1252, System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
+            using (StreamReader streamReader = new StreamReader(pth, encoding))
             {
                 string line = streamReader.ReadLine();
                 if (!line.Contains("cpg1252"))
                 {
                     if (line.Contains("\\pca"))
-                        enc1250 = System.Text.Encoding.GetEncoding(850, System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
+                        encoding = System.Text.Encoding.GetEncoding(850, System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
                     else if (line.Contains("\\pc"))
-                        enc1250 = System.Text.Encoding.GetEncoding(437, System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
+                        encoding = System.Text.Encoding.GetEncoding(437, System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
                     else
-                        enc1250 = System.Text.Encoding.GetEncoding("ISO-8859-1", System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
+                        encoding = System.Text.Encoding.GetEncoding("ISO-8859-1", System.Text.EncoderFallback.ReplacementFallback, System.Text.DecoderFallback.ReplacementFallback);
                 }
             }
-            return enc1250;
+            return encoding;
         }
 
         private void ChangeAliasesInPGPFile(string pth)
@@ -228,23 +228,19 @@ namespace acad_bimtools
             var startBytes = System.Text.Encoding.ASCII.GetBytes(kStartTag);
             var endBytes = System.Text.Encoding.ASCII.GetBytes(kEndTag);
 
-            var indexA = PatternAt(fileBytes, startBytes);
-            var indexB = PatternAt(fileBytes, endBytes);
+            var startIndexes = PatternAt(fileBytes, startBytes);
+            var endIndexes = PatternAt(fileBytes, endBytes);
 
-            if (indexA.Count() > 0 && indexB.Count() > 0)
+            if (startIndexes.Count() > 0 && endIndexes.Count() > 0)
             {
-                var SIndex = indexA.ElementAt(0);
-                var EIndex = indexB.ElementAt(0);
+                var startIndex = startIndexes.ElementAt(0);
+                var endIndex = endIndexes.ElementAt(0);
 
-                System.Array.Copy(fileBytes, 0, newArray, 0, SIndex);
+                System.Array.Copy(fileBytes, 0, newArray, 0, startIndex);
 
-                var enc = new System.Text.ASCIIEncoding();
+                System.Array.Copy(fileBytes, endIndex + endBytes.Length, newArray, startIndex, (fileBytes.Length - endIndex) - endBytes.Length);
 
-                var byToStrBef = enc.GetString(newArray);
-
-                System.Array.Copy(fileBytes, EIndex + endBytes.Length, newArray, SIndex, (fileBytes.Length - EIndex) - endBytes.Length);
-
-                System.Array.Resize<byte>(ref newArray, SIndex + (fileBytes.Length - EIndex) - endBytes.Length);
+                System.Array.Resize<byte>(ref newArray, startIndex + (fileBytes.Length - endIndex) - endBytes.Length);
 
                 return newArray;
 
@@ -354,13 +350,13 @@ namespace acad_bimtools
             using (System.Management.ManagementClass mc = new System.Management.ManagementClass("win32_processor"))
             {
                 System.Management.ManagementObjectCollection moc = mc.GetInstances();
-                string strID = string.Empty;
-                string strID2 = string.Empty;
+                string processorId = string.Empty;
+                string baseBoardSerial = string.Empty;
                 try
                 {
                     foreach (System.Management.ManagementObject mo in moc)
                     {
-                        strID = mo.Properties["processorID"].Value.ToString();
+                        processorId = mo.Properties["processorID"].Value.ToString();
                     }
                 }
                 catch
@@ -374,14 +370,14 @@ namespace acad_bimtools
                 {
                     foreach (System.Management.ManagementObject mo in mos.Get())
                     {
-                        strID2 = mo["SerialNumber"].ToString();
+                        baseBoardSerial = mo["SerialNumber"].ToString();
                     }
                 }
                 catch
                 {
                 }
 
-                string strHardwareComponentsWMI = strID2 + strID;
+                string strHardwareComponentsWMI = baseBoardSerial + processorId;
 
                 if (!string.IsNullOrEmpty(strHardwareComponentsWMI))
                 {
@@ -431,18 +427,14 @@ namespace acad_bimtools
             string panelOnlineTools = LocalizationManager.GetString("PanelOnlineTools");
             string panelLocalTools = LocalizationManager.GetString("PanelProjectTools");
 
-            string menuFile = $@"solveria";
-
-            
-                menuFile = "SolveRia Tools_menu.cuix";
-
+            string menuFile = "SolveRia Tools_menu.cuix";
 
 
             string fileResourcesPath = Settings.Instance.ResourcesDir + menuFile;
 
             try
             {
-                AcadApplication acApp = (AcadApplication)Application.AcadApplication as AcadApplication;
+                AcadApplication acApp = (AcadApplication)Application.AcadApplication;
 
                 bool alreadyLoaded = false;
                 bool forceReload = false;
@@ -462,7 +454,7 @@ namespace acad_bimtools
                             curName = curName.Substring(0, 5);
                         }
 
-                        if (mnuGroup.Name.StartsWith(curName) || mnuGroup.Name == "BT_TOOLS" || mnuGroup.Name == "BT_TOOLS")
+                        if (mnuGroup.Name.StartsWith(curName) || mnuGroup.Name == "BT_TOOLS")
                         {
                             if (mnuGroup.Name != GetMenuGroupName() || !File.Exists(fileResourcesPath))
                             {
@@ -505,13 +497,13 @@ namespace acad_bimtools
 
                     CustomizationSection cs = new CustomizationSection(fileResourcesPath);
 
-                    string replaceDisplayNameToolbTab = ((RibbonTabSource)cs.MenuGroup.RibbonRoot.RibbonTabSources[0]).Text;
+                    string replaceDisplayNameToolbTab = cs.MenuGroup.RibbonRoot.RibbonTabSources[0].Text;
                     string replaceName = cs.MenuGroup.Name;
 
                     cs.MenuGroup.Name = GetMenuGroupName();
                     cs.MenuGroup.DisplayName = GetMenuGroupName();
 
-                    ((CustomizationElement)(cs.MenuGroup)).SetIsModified();
+                    cs.MenuGroup.SetIsModified();
 
                     cs.MenuGroup.SetModifiedItems(MenuGroup.ItemsCollection.ButtonMacro);
                     cs.MenuGroup.SetModifiedItems(MenuGroup.ItemsCollection.Workspaces);
@@ -543,47 +535,47 @@ namespace acad_bimtools
 
                     foreach (ToolbarItemBase itemBase in cs.MenuGroup.Toolbars[0].ToolbarItems)
                     {
-                        ToolbarButton macroT = itemBase as ToolbarButton;
+                        ToolbarButton button = itemBase as ToolbarButton;
 
-                        if (macroT.Name == "Cadastral Maps")
+                        if (button.Name == "Cadastral Maps")
                         {
-                            macroT.Name = btnCadasterCatalogue;
+                            button.Name = btnCadasterCatalogue;
                         }
-                        else if (macroT.Name == "Building Constructions")
+                        else if (button.Name == "Building Constructions")
                         {
-                            macroT.Name = btnSandwichCatalogue;
+                            button.Name = btnSandwichCatalogue;
                         }
-                        else if (macroT.Name == "Info o parcele")
+                        else if (button.Name == "Info o parcele")
                         {
                             if (!isCZ)
                             {
-                                toolbarButtons.Add(macroT);
+                                toolbarButtons.Add(button);
                             }
                         }
-                        else if (macroT.Name == "Construction Details")
+                        else if (button.Name == "Construction Details")
                         {
-                            macroT.Name = btnDetailCatalogue;
+                            button.Name = btnDetailCatalogue;
                         }
-                        else if (macroT.Name == "Room Tag")
+                        else if (button.Name == "Room Tag")
                         {
-                            macroT.Name = btnRoomTag;
+                            button.Name = btnRoomTag;
                         }
-                        else if (macroT.Name == "Room Table")
+                        else if (button.Name == "Room Table")
                         {
-                            macroT.Name = btnRoomTable;
+                            button.Name = btnRoomTable;
                         }
-                        else if (macroT.Name == "Local Settings")
+                        else if (button.Name == "Local Settings")
                         {
-                            macroT.Name = btnSettingsLocal;
+                            button.Name = btnSettingsLocal;
                         }
 
-                        else if (macroT.Name == "Server Settings")
+                        else if (button.Name == "Server Settings")
                         {
-                            macroT.Name = btnSettings;
+                            button.Name = btnSettings;
                         }
-                        else if (macroT.Name == "Electronic signature")
+                        else if (button.Name == "Electronic signature")
                         {
-                            macroT.Name = btnElectronicSignature;
+                            button.Name = btnElectronicSignature;
                         }
                     }
 
@@ -667,9 +659,9 @@ namespace acad_bimtools
                         cs.MenuGroup.MacroGroups[0].MenuMacros.Remove(macro);
                     }
 
-                    ((RibbonTabSource)(cs.MenuGroup.RibbonRoot.RibbonTabSources[0])).Name = GetMenuGroupName();
-                    ((RibbonTabSource)(cs.MenuGroup.RibbonRoot.RibbonTabSources[0])).Text = "SolveRia Tools";
-                    ((RibbonTabSource)(cs.MenuGroup.RibbonRoot.RibbonTabSources[0])).Aliases[0] = GetMenuGroupName();
+                    cs.MenuGroup.RibbonRoot.RibbonTabSources[0].Name = GetMenuGroupName();
+                    cs.MenuGroup.RibbonRoot.RibbonTabSources[0].Text = "SolveRia Tools";
+                    cs.MenuGroup.RibbonRoot.RibbonTabSources[0].Aliases[0] = GetMenuGroupName();
 
                     List<RibbonItem> ribbonsToRemove = new List<RibbonItem>();
 
@@ -681,18 +673,18 @@ namespace acad_bimtools
                         {
                             if (ribItem is RibbonRow)
                             {
-                                RibbonRow rrib = ribItem as RibbonRow;
+                                RibbonRow row = ribItem as RibbonRow;
 
                                 List<RibbonItem> ribsToRemove = new List<RibbonItem>();
 
-                                foreach (RibbonItem rib in rrib.Items)
+                                foreach (RibbonItem rib in row.Items)
                                 {
-                                    RibbonCommandButton rib_Cad = rib as RibbonCommandButton;
+                                    RibbonCommandButton commandButton = rib as RibbonCommandButton;
 
                                     if (rib.Text == "Cadastral\rMaps")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_Cadastre;
-                                        rib_Cad.TooltipTitle = btnCadasterCatalogue;
+                                        commandButton.MenuMacroReference.ElementID = guid_Cadastre;
+                                        commandButton.TooltipTitle = btnCadasterCatalogue;
 
                                         rib.Text = rib.Text.Replace("Cadastral\rMaps", btnCadasterCatalogue);
                                     }
@@ -701,12 +693,12 @@ namespace acad_bimtools
                                         if (!isCZ)
                                             ribsToRemove.Add(rib);
                                         else
-                                            rib_Cad.MenuMacroReference.ElementID = guid_info_o_parcele;
+                                            commandButton.MenuMacroReference.ElementID = guid_info_o_parcele;
                                     }
                                     else if (rib.Text == "Building\rConstructions")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_Sandwich;
-                                        rib_Cad.TooltipTitle = btnSandwichCatalogue;
+                                        commandButton.MenuMacroReference.ElementID = guid_Sandwich;
+                                        commandButton.TooltipTitle = btnSandwichCatalogue;
 
                                         rib.Text = rib.Text.Replace("Building\rConstructions", btnSandwichCatalogue);
 
@@ -714,43 +706,43 @@ namespace acad_bimtools
 
                                     if (rib.Text == "Construction\rDetails")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_detail;
-                                        rib_Cad.TooltipTitle = btnDetailCatalogue;
+                                        commandButton.MenuMacroReference.ElementID = guid_detail;
+                                        commandButton.TooltipTitle = btnDetailCatalogue;
 
                                         rib.Text = rib.Text.Replace("Construction\rDetails", btnDetailCatalogue);
                                     }
                                     else if (rib.Text == "SettingsServer")
                                     {
 
-                                        rib_Cad.MenuMacroReference.ElementID = guid_settings;
-                                        rib_Cad.TooltipTitle = btnSettings;
+                                        commandButton.MenuMacroReference.ElementID = guid_settings;
+                                        commandButton.TooltipTitle = btnSettings;
                                         rib.Text = rib.Text.Replace("SettingsServer", btnSettings);
                                     }
                                     else if (rib.Text == "Room\rTag")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_roomtag;
-                                        rib_Cad.TooltipTitle = btnRoomTag;
+                                        commandButton.MenuMacroReference.ElementID = guid_roomtag;
+                                        commandButton.TooltipTitle = btnRoomTag;
 
                                         rib.Text = rib.Text.Replace("Room\rTag", btnRoomTag);
                                     }
                                     else if (rib.Text == "Room\rTable")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_roomtable;
-                                        rib_Cad.TooltipTitle = btnRoomTable;
+                                        commandButton.MenuMacroReference.ElementID = guid_roomtable;
+                                        commandButton.TooltipTitle = btnRoomTable;
 
                                         rib.Text = rib.Text.Replace("Room\rTable", btnRoomTable);
                                     }
                                     else if (rib.Text == "SettingsLocal")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_settingslocal;
-                                        rib_Cad.TooltipTitle = btnSettingsLocal;
+                                        commandButton.MenuMacroReference.ElementID = guid_settingslocal;
+                                        commandButton.TooltipTitle = btnSettingsLocal;
 
                                         rib.Text = rib.Text.Replace("SettingsLocal", btnSettingsLocal);
                                     }
                                     else if (rib.Text == "Electronic\rSignature")
                                     {
-                                        rib_Cad.MenuMacroReference.ElementID = guid_electronicsignature;
-                                        rib_Cad.TooltipTitle = btnElectronicSignature;
+                                        commandButton.MenuMacroReference.ElementID = guid_electronicsignature;
+                                        commandButton.TooltipTitle = btnElectronicSignature;
 
                                         rib.Text = rib.Text.Replace("Electronic\rSignature", btnElectronicSignature);
                                     }
@@ -759,19 +751,19 @@ namespace acad_bimtools
 
                                 foreach (RibbonItem rib in ribsToRemove)
                                 {
-                                    rrib.Items.Remove(rib);
+                                    row.Items.Remove(rib);
                                 }
                             }
                         }
 
-                        if (((RibbonItem)ribbon).Text == "Online Tools")
+                        if (ribbon.Text == "Online Tools")
                         {
-                            ((RibbonItem)ribbon).Text = ((RibbonItem)ribbon).Text.Replace("Online Tools", panelOnlineTools);
+                            ribbon.Text = ribbon.Text.Replace("Online Tools", panelOnlineTools);
 
                         }
-                        else if (((RibbonItem)ribbon).Text == "Room")
+                        else if (ribbon.Text == "Room")
                         {
-                            ((RibbonItem)ribbon).Text = ((RibbonItem)ribbon).Text.Replace("Room", panelLocalTools);
+                            ribbon.Text = ribbon.Text.Replace("Room", panelLocalTools);
                         }
 
                     }
