@@ -117,7 +117,7 @@ namespace acad_bimtools
             ProgressMeter meter = new ProgressMeter();
             var doc = Application.DocumentManager.MdiActiveDocument;
             Common.Generator.IGenerator generator = null;
-            var textureInfo = null as Cadastre.TextureImageInfo;
+            Cadastre.TextureImageInfo textureInfo = null;
             try
             {
                 switch (e.AppToolType)
@@ -200,9 +200,9 @@ namespace acad_bimtools
             // is skipped silently.
             if (File.Exists(jsonPath))
             {
-                bool isSecc = gen.Generate(jsonPath, pngPath, textureInfo);
+                bool isSuccess = gen.Generate(jsonPath, pngPath, textureInfo);
                 // Throws into the handler's catch, so the message appears on the command line.
-                if (!isSecc) throw new InvalidOperationException("Terrain generation failed");
+                if (!isSuccess) throw new InvalidOperationException("Terrain generation failed");
             }
         }
 

@@ -41,7 +41,7 @@ namespace acad_bimtools.Common
                 {
                     if (xdictionary.Contains(name))
                     {
-                        using (Xrecord Xrecord2 = (Xrecord)tx.GetObject(xdictionary.GetAt(name), OpenMode.ForWrite))
+                        using (Xrecord xRec = (Xrecord)tx.GetObject(xdictionary.GetAt(name), OpenMode.ForWrite))
                         using (ResultBuffer resb = new ResultBuffer())
                         {
                             // The dictionary must be writable before SetAt or any change to its
@@ -50,21 +50,21 @@ namespace acad_bimtools.Common
                             resb.Add(new TypedValue((int)dxfCode, value));
                             // Assigning Data replaces the whole buffer, so any other typed values
                             // previously stored under this name are dropped.
-                            Xrecord2.Data = resb;
+                            xRec.Data = resb;
                         }
                     }
                     else
                     {
-                        using (Xrecord Xrecord1 = new Xrecord())
+                        using (Xrecord xRec = new Xrecord())
                         using (ResultBuffer resb = new ResultBuffer())
                         {
                             xdictionary.UpgradeOpen();
                             resb.Add(new TypedValue((int)dxfCode, value));
-                            Xrecord1.Data = resb;
-                            xdictionary.SetAt(name, Xrecord1);
+                            xRec.Data = resb;
+                            xdictionary.SetAt(name, xRec);
                             // Without registering the new Xrecord, the transaction would not take
                             // ownership of it and it would not be kept on commit.
-                            tx.AddNewlyCreatedDBObject(Xrecord1, true);
+                            tx.AddNewlyCreatedDBObject(xRec, true);
                         }
                     }
                 }
@@ -93,7 +93,7 @@ namespace acad_bimtools.Common
                                 {
                                     // TypedValue.TypeCode is a short, so the enum is narrowed to
                                     // compare.
-                                    if (item.TypeCode == (short)(int)dxfCode)
+                                    if (item.TypeCode == (short)dxfCode)
                                     {
                                         result = item.Value;
                                         break;

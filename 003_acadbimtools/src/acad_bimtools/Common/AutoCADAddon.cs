@@ -28,7 +28,7 @@ namespace acad_bimtools.Common
     {
         private List<String> iExtractedFiles = new List<String>();
         public IEnumerable<string> AdditionalFiles { get; set; }
-        private int credenatialsAttemptFromSettings;
+        private int credentialsAttemptFromSettings;
         AddonCommand catalogue;
         private ProgressWindow progressWindow;
 
@@ -139,31 +139,31 @@ namespace acad_bimtools.Common
 
         private Point2D ParseTransformation(String transformFile)
         {
-            Point2D transfrom = new Point2D();
+            Point2D transform = new Point2D();
             String line = File.ReadAllText(transformFile);
             String[] parts = line.Split(',');
             if (parts.Length == 2)
             {
-                transfrom = new Point2D();
+                transform = new Point2D();
                 try
                 {
-                    transfrom.X = Double.Parse(parts[0], CultureInfo.InvariantCulture);
-                    transfrom.Y = Double.Parse(parts[1], CultureInfo.InvariantCulture);
+                    transform.X = Double.Parse(parts[0], CultureInfo.InvariantCulture);
+                    transform.Y = Double.Parse(parts[1], CultureInfo.InvariantCulture);
                 } catch (Exception)
                 {
-                    transfrom.X = Double.Parse(parts[0].Replace('.', ','));
-                    transfrom.Y = Double.Parse(parts[1].Replace('.', ','));
+                    transform.X = Double.Parse(parts[0].Replace('.', ','));
+                    transform.Y = Double.Parse(parts[1].Replace('.', ','));
                 }                
             }
             else
             {
                 Console.WriteLine("ParseTransformation - 6 parts");
-                transfrom = new Point2D();
-                transfrom.X = Double.Parse(parts[4], CultureInfo.InvariantCulture);
-                transfrom.Y = Double.Parse(parts[5], CultureInfo.InvariantCulture);
+                transform = new Point2D();
+                transform.X = Double.Parse(parts[4], CultureInfo.InvariantCulture);
+                transform.Y = Double.Parse(parts[5], CultureInfo.InvariantCulture);
             }
 
-            return transfrom;
+            return transform;
         }
 
         protected override void ProcessFilesOfDirectory(String aPath, StringCompletedCallback callback)
@@ -206,11 +206,11 @@ namespace acad_bimtools.Common
                             startName = startName.Replace("_cropped", "");
                             String filename = "";
                             String transformFile = GetExtractedFiles().Where(x => x.Contains(startName) && x.Contains(".transform")).FirstOrDefault();
-                            Point2D transfrom = new Point2D();
+                            Point2D transform = new Point2D();
 
                             if (transformFile != null)
                             {
-                                transfrom = ParseTransformation(transformFile);
+                                transform = ParseTransformation(transformFile);
                                 filename = transformFile.Substring(0, transformFile.Length - 10);
                             }
 
@@ -221,7 +221,7 @@ namespace acad_bimtools.Common
                                     AppToolType = AppToolType.Cadastre,
                                     DownloadFile = cadastrePair.Value,
                                     AdditionalFiles = downloadedPng,
-                                    TransformPoint = transfrom,
+                                    TransformPoint = transform,
                                     UpdateZoom = updateZoom
                                 });
                             }
@@ -269,9 +269,9 @@ namespace acad_bimtools.Common
             // (e.g. saved in clear text) is asked again.
             String savedPassword = null;
             try { savedPassword = Encoding.UTF8.GetString(ProtectedData.Unprotect(Convert.FromBase64String(Properties.Settings.Default.ProxyPassword), null, DataProtectionScope.CurrentUser)); } catch (Exception) { }
-            if (url == Properties.Settings.Default.ProxyAddress && !string.IsNullOrEmpty(Properties.Settings.Default.ProxyUsername) && !string.IsNullOrEmpty(savedPassword) && credenatialsAttemptFromSettings == 0)
+            if (url == Properties.Settings.Default.ProxyAddress && !string.IsNullOrEmpty(Properties.Settings.Default.ProxyUsername) && !string.IsNullOrEmpty(savedPassword) && credentialsAttemptFromSettings == 0)
             {
-                credenatialsAttemptFromSettings++;
+                credentialsAttemptFromSettings++;
                 callback.Completed(Properties.Settings.Default.ProxyUsername, savedPassword, 0);
             }
             else

@@ -12,7 +12,7 @@ namespace acad_bimtools.Common.Controls
         public static void InvokeOnUiThreadIfRequired(this Control control, Action action)
         {
             if (control.InvokeRequired)
-                control.BeginInvoke((Delegate)action);
+                control.BeginInvoke(action);
             else
                 action();
         }
