@@ -46,7 +46,7 @@ public class MapGenerator : BaseGenerator
 
     public void AddExtensionDict(Transaction tx, string name, ObjectId entId, long value)
     {
-        var ent = (DBObject)tx.GetObject(entId, OpenMode.ForRead);
+        var ent = tx.GetObject(entId, OpenMode.ForRead);
         if (ent.ExtensionDictionary == ObjectId.Null)
         {
             ent.UpgradeOpen();
@@ -76,7 +76,7 @@ public class MapGenerator : BaseGenerator
         {
             using (var tx = doc.Database.TransactionManager.StartTransaction())
             {
-                var ent = (DBObject)tx.GetObject(entId, OpenMode.ForRead);
+                var ent = tx.GetObject(entId, OpenMode.ForRead);
                 if (ent.ExtensionDictionary != ObjectId.Null)
                 {
                     var extDict = tx.GetObject(ent.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
