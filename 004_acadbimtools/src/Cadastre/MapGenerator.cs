@@ -769,7 +769,7 @@ public class MapGenerator : BaseGenerator
         var imageTranslation = image.GetTranslation() ?? new Objects.Point(0, 0);
         var itTranslate = new Objects.Point(groupTranslation.X + imageTranslation.X,
             groupTranslation.Y + imageTranslation.Y);
-        var roWritterattation = group.GetRotation() + image.GetRotation();
+        var totalRotation = group.GetRotation() + image.GetRotation();
         var groupScale = group.GetScale() ?? new Objects.Point(1, 1);
         var imgScale = image.GetScale() ?? new Objects.Point(1, 1);
         var scaleX = groupScale.X * imgScale.X;
@@ -854,7 +854,7 @@ public class MapGenerator : BaseGenerator
                                 // translate. The group and image translations are scaled, and the
                                 // SVG origin is removed last. The rotation is negated, and the Y
                                 // scale is not used in the matrix.
-                                var imgRotate = Matrix3d.Rotation(-roWritterattation, Vector3d.ZAxis, Point3d.Origin);
+                                var imgRotate = Matrix3d.Rotation(-totalRotation, Vector3d.ZAxis, Point3d.Origin);
                                 imgEnt.TransformBy(imgRotate);
                                 var imgScaleMat = Matrix3d.Scaling(scaleX * multiply, Point3d.Origin);
                                 imgEnt.TransformBy(imgScaleMat);
@@ -912,7 +912,7 @@ public class MapGenerator : BaseGenerator
                                 BLYmeters = BL.Y,
                                 Widthmeters = widthmet,
                                 Heightmeters = heightmet,
-                                RotationAngleRad = roWritterattation
+                                RotationAngleRad = totalRotation
                             };
                             aOutTextures.Add(tex);
                         }
