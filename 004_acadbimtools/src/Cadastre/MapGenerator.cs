@@ -592,70 +592,70 @@ public class MapGenerator : BaseGenerator
 
     private Color NamedColorToColor(string colorName)
     {
-        var reslt = new Color();
+        var result = new Color();
         switch (colorName.ToLower())
         {
             case "red":
-                reslt = Color.FromRgb(255, 0, 0);
+                result = Color.FromRgb(255, 0, 0);
                 break;
             case "green":
-                reslt = Color.FromRgb(0, 128, 0);
+                result = Color.FromRgb(0, 128, 0);
                 break;
             case "blue":
-                reslt = Color.FromRgb(0, 0, 255);
+                result = Color.FromRgb(0, 0, 255);
                 break;
             case "black":
                 return null;
             case "white":
-                reslt = Color.FromRgb(255, 255, 255);
+                result = Color.FromRgb(255, 255, 255);
                 break;
             case "yellow":
-                reslt = Color.FromRgb(255, 255, 0);
+                result = Color.FromRgb(255, 255, 0);
                 break;
             case "cyan":
             case "aqua":
-                reslt = Color.FromRgb(0, 255, 255);
+                result = Color.FromRgb(0, 255, 255);
                 break;
             case "magenta":
             case "fuchsia":
-                reslt = Color.FromRgb(255, 0, 255);
+                result = Color.FromRgb(255, 0, 255);
                 break;
             case "silver":
-                reslt = Color.FromRgb(192, 192, 192);
+                result = Color.FromRgb(192, 192, 192);
                 break;
             case "gray":
             case "grey":
-                reslt = Color.FromRgb(128, 128, 128);
+                result = Color.FromRgb(128, 128, 128);
                 break;
             case "maroon":
-                reslt = Color.FromRgb(128, 0, 0);
+                result = Color.FromRgb(128, 0, 0);
                 break;
             case "olive":
-                reslt = Color.FromRgb(128, 128, 0);
+                result = Color.FromRgb(128, 128, 0);
                 break;
             case "purple":
-                reslt = Color.FromRgb(128, 0, 128);
+                result = Color.FromRgb(128, 0, 128);
                 break;
             case "lime":
-                reslt = Color.FromRgb(0, 255, 0);
+                result = Color.FromRgb(0, 255, 0);
                 break;
             case "navy":
-                reslt = Color.FromRgb(0, 0, 128);
+                result = Color.FromRgb(0, 0, 128);
                 break;
             case "teal":
-                reslt = Color.FromRgb(0, 128, 128);
+                result = Color.FromRgb(0, 128, 128);
                 break;
             case "orange":
-                reslt = Color.FromRgb(255, 165, 0);
+                result = Color.FromRgb(255, 165, 0);
                 break;
             default:
                 // Unknown names give explicit RGB black, unlike "black" itself, which returns
                 // null.
-                reslt = Color.FromRgb(0, 0, 0);
+                result = Color.FromRgb(0, 0, 0);
                 break;
         }
 
-        return reslt;
+        return result;
     }
 
     private Point2d GetTransformedPoint2d(Objects.Point pCoord, Point svgOrigin, double multiply)
