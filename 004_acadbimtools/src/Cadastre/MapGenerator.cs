@@ -895,15 +895,15 @@ public class MapGenerator : BaseGenerator
                             // compared with the drawing.
                             var heightmet = -pixHeight * scaleY * multiply;
 
-                            var HalfWw = widthmet / 2.0;
-                            var HalfHh = heightmet / 2.0;
+                            var halfWidth = widthmet / 2.0;
+                            var halfHeight = heightmet / 2.0;
 
                             // The centre is computed from the unscaled translation minus the
                             // origin. For example, translate 1200 with origin 1000 gives 200, and
                             // the bottom-left corner is that point minus half the width and
                             // height.
                             var geo = new Point3d(itTranslate.X - origin.X, itTranslate.Y - origin.Y, 0);
-                            var BL = new Point3d(geo.X - HalfWw, geo.Y - HalfHh, geo.Z);
+                            var BL = new Point3d(geo.X - halfWidth, geo.Y - halfHeight, geo.Z);
 
                             var tex = new TextureImageInfo()
                             {
