@@ -293,8 +293,8 @@ public class MapGenerator : BaseGenerator
 
         // Block definitions are built in symbol-local coordinates: zero origin and unit scale.
         // Inserts apply the real position and scale.
-        var symbolGroup = new Objects.Point() { X = 0, Y = 0 };
-        var symbolMultiplyGroup = 1;
+        var symbolOrigin = new Objects.Point() { X = 0, Y = 0 };
+        var symbolMultiply = 1;
 
         foreach (var symbol in group.Symbols)
         {
@@ -320,7 +320,7 @@ public class MapGenerator : BaseGenerator
                         foreach (var path in symbol.Paths)
                         {
                             // Symbol paths are always drawn open, whatever the path says.
-                            using (var polyline = GetPolyline(path, symbolGroup, symbolMultiplyGroup, layerId, false))
+                            using (var polyline = GetPolyline(path, symbolOrigin, symbolMultiply, layerId, false))
                             {
                                 record.AppendEntity(polyline);
                                 tx.AddNewlyCreatedDBObject(polyline, true);
@@ -330,7 +330,7 @@ public class MapGenerator : BaseGenerator
                     if (symbol.Circles != null)
                         foreach (var circle in symbol.Circles)
                         {
-                            using (var curCircle = GetCircle(circle, symbolGroup, symbolMultiplyGroup, layerId))
+                            using (var curCircle = GetCircle(circle, symbolOrigin, symbolMultiply, layerId))
                             {
                                 record.AppendEntity(curCircle);
                                 tx.AddNewlyCreatedDBObject(curCircle, true);
@@ -340,7 +340,7 @@ public class MapGenerator : BaseGenerator
                     if (symbol.Lines != null)
                         foreach (var line in symbol.Lines)
                         {
-                            using (var curLine = GetLine(line, symbolGroup, symbolMultiplyGroup, layerId))
+                            using (var curLine = GetLine(line, symbolOrigin, symbolMultiply, layerId))
                             {
                                 record.AppendEntity(curLine);
                                 tx.AddNewlyCreatedDBObject(curLine, true);
