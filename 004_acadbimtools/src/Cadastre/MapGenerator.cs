@@ -215,9 +215,9 @@ public class MapGenerator : BaseGenerator
             DrawPolyline(group, path, color, svgOrigin, multiply, layerId, modelSpace, tx, targetDoc,
                 hasParcelId);
             //mame sub path ?          
-            var subPathsTransform = path.GetSubPaths().ToList();
-            if (subPathsTransform.Count > 0)
-                foreach (var subPath in subPathsTransform)
+            var subPaths = path.GetSubPaths().ToList();
+            if (subPaths.Count > 0)
+                foreach (var subPath in subPaths)
                 {
                     var subPathPointsEnumerable = subPath.GetPoints();
                     // A subpath whose points equal the main path point for point is skipped, so
