@@ -845,8 +845,8 @@ public class MapGenerator : BaseGenerator
                             var wV = new Vector3d(pixWidth, 0, 0);
                             var vV = new Vector3d(0, pixHeight, 0);
                             var c0 = new Point3d(image.X, image.Y, 0);
-                            var orientPlain = new CoordinateSystem3d(c0, wV, vV);
-                            imgEnt.Orientation = orientPlain;
+                            var orientPlane = new CoordinateSystem3d(c0, wV, vV);
+                            imgEnt.Orientation = orientPlane;
                             // transform applying
                             try
                             {
