@@ -309,7 +309,7 @@ namespace acad_bimtools.Cadastre
 
                 foreach (ObjectId id in pMesh)
                 {
-                    DBObject Ent = (DBObject)tr.GetObject(id, OpenMode.ForWrite);
+                    DBObject Ent = tr.GetObject(id, OpenMode.ForWrite);
                     PolyFaceMeshVertex polyVertex = Ent as PolyFaceMeshVertex;
 
                     if (polyVertex != null)
