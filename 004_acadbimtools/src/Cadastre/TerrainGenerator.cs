@@ -187,13 +187,13 @@ namespace acad_bimtools.Cadastre
         /// Offset from the mesh's lower-left corner to the texture's lower-left corner, negated.
         /// Example: mesh bottom-left (100,200), texture (90,180) gives (-10,-20).
         /// </summary>
-        public static Point3d CalculateTextureOffsets(List<Point3d> pointsInFeet, TextureImageInfo textureInfo)
+        public static Point3d CalculateTextureOffsets(List<Point3d> meshPoints, TextureImageInfo textureInfo)
         {
             // Extract min/max for x and y
-            double meshMinX = pointsInFeet.Min(p => p.X);
-            double meshMaxX = pointsInFeet.Max(p => p.X);
-            double meshMinY = pointsInFeet.Min(p => p.Y);
-            double meshMaxY = pointsInFeet.Max(p => p.Y);
+            double meshMinX = meshPoints.Min(p => p.X);
+            double meshMaxX = meshPoints.Max(p => p.X);
+            double meshMinY = meshPoints.Min(p => p.Y);
+            double meshMaxY = meshPoints.Max(p => p.Y);
 
             Point3d textureBL = new Point3d(textureInfo.BLXmeters, textureInfo.BLYmeters, 0);
             Point3d meshBL = new Point3d(meshMinX, meshMinY, 0);

@@ -201,12 +201,12 @@ namespace acad_bimtools.Cadastre
             return new Point3d(-dx, -dy, 0);
         }
 
-        public static Point3d CalculateTextureOffsets(List<Point3d> pointsInFeet, TextureImageInfo textureInfo)
+        public static Point3d CalculateTextureOffsets(List<Point3d> meshPoints, TextureImageInfo textureInfo)
         {
-            double meshMinX = pointsInFeet.Min(p => p.X);
-            double meshMaxX = pointsInFeet.Max(p => p.X);
-            double meshMinY = pointsInFeet.Min(p => p.Y);
-            double meshMaxY = pointsInFeet.Max(p => p.Y);
+            double meshMinX = meshPoints.Min(p => p.X);
+            double meshMaxX = meshPoints.Max(p => p.X);
+            double meshMinY = meshPoints.Min(p => p.Y);
+            double meshMaxY = meshPoints.Max(p => p.Y);
 
             // The mesh's corner is the minimum X and Y of the points and is compared directly with
             // the texture's corner, so both must be in the same units.
