@@ -199,9 +199,9 @@ namespace acad_bimtools.Cadastre
             Point3d meshBL = new Point3d(meshMinX, meshMinY, 0);
 
             // Compute offset
-            Point3d rotatedResult = CalculateSimpleOffset(textureBL, meshBL, textureInfo.RotationAngleRad);
+            Point3d simpleOffset = CalculateSimpleOffset(textureBL, meshBL, textureInfo.RotationAngleRad);
 
-            return new Point3d(rotatedResult.X, rotatedResult.Y, 0);
+            return new Point3d(simpleOffset.X, simpleOffset.Y, 0);
         }
 
         /// <summary>
