@@ -77,11 +77,11 @@ namespace acad_bimtools.Cadastre
                     }
 
                     // Triangulation uses only X and Y. Each corner's elevation is recovered below.
-                    using (var mesh = Triangulate(points.Select(p => new Point2d(p.X, p.Y)).ToList()).GetEnumerator())
+                    using (var triangles = Triangulate(points.Select(p => new Point2d(p.X, p.Y)).ToList()).GetEnumerator())
                     {
-                        while (mesh.MoveNext())
+                        while (triangles.MoveNext())
                         {
-                            var triangle = mesh.Current;
+                            var triangle = triangles.Current;
 
                             // Each corner takes its Z from the first file point with exactly the
                             // same X and Y. For example, the corner (10, 20) with the file point
