@@ -16,15 +16,15 @@ namespace acad_bimtools.Cadastre
         {
             string vfkFileFullPath = vfkFile.DownloadFile;
             int units = 1;
-            bool originAtZero = false;
+            bool originAtCentre = false;
             if (vfkFile.Parameters != null)
             {
                 if (!int.TryParse(vfkFile.Parameters["units"], out units)) units = 1;
                 // Only the exact value "1" sets the origin-at-centre flag; any other value leaves
                 // it false.
-                originAtZero = (vfkFile.Parameters["origin"] == "1");
+                originAtCentre = (vfkFile.Parameters["origin"] == "1");
             }
-            return CadastreTools_ParseVfk(vfkFileFullPath, units, originAtZero);
+            return CadastreTools_ParseVfk(vfkFileFullPath, units, originAtCentre);
         }
     }
 }
