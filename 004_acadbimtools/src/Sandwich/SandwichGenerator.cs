@@ -260,7 +260,7 @@ namespace acad_bimtools.Sandwich
 
                             // With a non-Left justification the AlignmentPoint decides where the
                             // text goes; Position is set too so both agree before adjustment.
-                            attDef0.AlignmentPoint = new Point3d(krXShift, krYShiftCircle + stext, 0.0); ;
+                            attDef0.AlignmentPoint = new Point3d(krXShift, krYShiftCircle + stext, 0.0);
                             attDef0.Position = new Point3d(krXShift, krYShiftCircle + stext, 0.0);
                             attDef0.Prompt = $"{LocalizationManager.GetString("PromptSandwichTag")}: ";
                             attDef0.Tag = "OZNACENI_SKLADBY";
