@@ -46,7 +46,7 @@ public class MapGenerator : BaseGenerator
 
     public void AddExtensionDict(Transaction tx, string name, ObjectId entId, long value)
     {
-        var ent = (DBObject)tx.GetObject(entId, OpenMode.ForRead);
+        var ent = tx.GetObject(entId, OpenMode.ForRead);
         if (ent.ExtensionDictionary == ObjectId.Null)
         {
             ent.UpgradeOpen();
@@ -76,7 +76,7 @@ public class MapGenerator : BaseGenerator
         {
             using (var tx = doc.Database.TransactionManager.StartTransaction())
             {
-                var ent = (DBObject)tx.GetObject(entId, OpenMode.ForRead);
+                var ent = tx.GetObject(entId, OpenMode.ForRead);
                 if (ent.ExtensionDictionary != ObjectId.Null)
                 {
                     var extDict = tx.GetObject(ent.ExtensionDictionary, OpenMode.ForRead) as DBDictionary;
@@ -215,9 +215,9 @@ public class MapGenerator : BaseGenerator
             DrawPolyline(group, path, color, svgOrigin, multiply, layerId, modelSpace, tx, targetDoc,
                 hasParcelId);
             //mame sub path ?          
-            var subPathsTransform = path.GetSubPaths().ToList();
-            if (subPathsTransform.Count > 0)
-                foreach (var subPath in subPathsTransform)
+            var subPaths = path.GetSubPaths().ToList();
+            if (subPaths.Count > 0)
+                foreach (var subPath in subPaths)
                 {
                     var subPathPointsEnumerable = subPath.GetPoints();
                     // A subpath whose points equal the main path point for point is skipped, so
@@ -293,8 +293,8 @@ public class MapGenerator : BaseGenerator
 
         // Block definitions are built in symbol-local coordinates: zero origin and unit scale.
         // Inserts apply the real position and scale.
-        var symbolGroup = new Objects.Point() { X = 0, Y = 0 };
-        var symbolMultiplyGroup = 1;
+        var symbolOrigin = new Objects.Point() { X = 0, Y = 0 };
+        var symbolMultiply = 1;
 
         foreach (var symbol in group.Symbols)
         {
@@ -320,7 +320,7 @@ public class MapGenerator : BaseGenerator
                         foreach (var path in symbol.Paths)
                         {
                             // Symbol paths are always drawn open, whatever the path says.
-                            using (var polyline = GetPolyline(path, symbolGroup, symbolMultiplyGroup, layerId, false))
+                            using (var polyline = GetPolyline(path, symbolOrigin, symbolMultiply, layerId, false))
                             {
                                 record.AppendEntity(polyline);
                                 tx.AddNewlyCreatedDBObject(polyline, true);
@@ -330,7 +330,7 @@ public class MapGenerator : BaseGenerator
                     if (symbol.Circles != null)
                         foreach (var circle in symbol.Circles)
                         {
-                            using (var curCircle = GetCircle(circle, symbolGroup, symbolMultiplyGroup, layerId))
+                            using (var curCircle = GetCircle(circle, symbolOrigin, symbolMultiply, layerId))
                             {
                                 record.AppendEntity(curCircle);
                                 tx.AddNewlyCreatedDBObject(curCircle, true);
@@ -340,7 +340,7 @@ public class MapGenerator : BaseGenerator
                     if (symbol.Lines != null)
                         foreach (var line in symbol.Lines)
                         {
-                            using (var curLine = GetLine(line, symbolGroup, symbolMultiplyGroup, layerId))
+                            using (var curLine = GetLine(line, symbolOrigin, symbolMultiply, layerId))
                             {
                                 record.AppendEntity(curLine);
                                 tx.AddNewlyCreatedDBObject(curLine, true);
@@ -592,70 +592,70 @@ public class MapGenerator : BaseGenerator
 
     private Color NamedColorToColor(string colorName)
     {
-        var reslt = new Color();
+        var result = new Color();
         switch (colorName.ToLower())
         {
             case "red":
-                reslt = Color.FromRgb(255, 0, 0);
+                result = Color.FromRgb(255, 0, 0);
                 break;
             case "green":
-                reslt = Color.FromRgb(0, 128, 0);
+                result = Color.FromRgb(0, 128, 0);
                 break;
             case "blue":
-                reslt = Color.FromRgb(0, 0, 255);
+                result = Color.FromRgb(0, 0, 255);
                 break;
             case "black":
                 return null;
             case "white":
-                reslt = Color.FromRgb(255, 255, 255);
+                result = Color.FromRgb(255, 255, 255);
                 break;
             case "yellow":
-                reslt = Color.FromRgb(255, 255, 0);
+                result = Color.FromRgb(255, 255, 0);
                 break;
             case "cyan":
             case "aqua":
-                reslt = Color.FromRgb(0, 255, 255);
+                result = Color.FromRgb(0, 255, 255);
                 break;
             case "magenta":
             case "fuchsia":
-                reslt = Color.FromRgb(255, 0, 255);
+                result = Color.FromRgb(255, 0, 255);
                 break;
             case "silver":
-                reslt = Color.FromRgb(192, 192, 192);
+                result = Color.FromRgb(192, 192, 192);
                 break;
             case "gray":
             case "grey":
-                reslt = Color.FromRgb(128, 128, 128);
+                result = Color.FromRgb(128, 128, 128);
                 break;
             case "maroon":
-                reslt = Color.FromRgb(128, 0, 0);
+                result = Color.FromRgb(128, 0, 0);
                 break;
             case "olive":
-                reslt = Color.FromRgb(128, 128, 0);
+                result = Color.FromRgb(128, 128, 0);
                 break;
             case "purple":
-                reslt = Color.FromRgb(128, 0, 128);
+                result = Color.FromRgb(128, 0, 128);
                 break;
             case "lime":
-                reslt = Color.FromRgb(0, 255, 0);
+                result = Color.FromRgb(0, 255, 0);
                 break;
             case "navy":
-                reslt = Color.FromRgb(0, 0, 128);
+                result = Color.FromRgb(0, 0, 128);
                 break;
             case "teal":
-                reslt = Color.FromRgb(0, 128, 128);
+                result = Color.FromRgb(0, 128, 128);
                 break;
             case "orange":
-                reslt = Color.FromRgb(255, 165, 0);
+                result = Color.FromRgb(255, 165, 0);
                 break;
             default:
                 // Unknown names give explicit RGB black, unlike "black" itself, which returns
                 // null.
-                reslt = Color.FromRgb(0, 0, 0);
+                result = Color.FromRgb(0, 0, 0);
                 break;
         }
 
-        return reslt;
+        return result;
     }
 
     private Point2d GetTransformedPoint2d(Objects.Point pCoord, Point svgOrigin, double multiply)
@@ -769,7 +769,7 @@ public class MapGenerator : BaseGenerator
         var imageTranslation = image.GetTranslation() ?? new Objects.Point(0, 0);
         var itTranslate = new Objects.Point(groupTranslation.X + imageTranslation.X,
             groupTranslation.Y + imageTranslation.Y);
-        var roWritterattation = group.GetRotation() + image.GetRotation();
+        var totalRotation = group.GetRotation() + image.GetRotation();
         var groupScale = group.GetScale() ?? new Objects.Point(1, 1);
         var imgScale = image.GetScale() ?? new Objects.Point(1, 1);
         var scaleX = groupScale.X * imgScale.X;
@@ -845,8 +845,8 @@ public class MapGenerator : BaseGenerator
                             var wV = new Vector3d(pixWidth, 0, 0);
                             var vV = new Vector3d(0, pixHeight, 0);
                             var c0 = new Point3d(image.X, image.Y, 0);
-                            var orientPlain = new CoordinateSystem3d(c0, wV, vV);
-                            imgEnt.Orientation = orientPlain;
+                            var orientPlane = new CoordinateSystem3d(c0, wV, vV);
+                            imgEnt.Orientation = orientPlane;
                             // transform applying
                             try
                             {
@@ -854,7 +854,7 @@ public class MapGenerator : BaseGenerator
                                 // translate. The group and image translations are scaled, and the
                                 // SVG origin is removed last. The rotation is negated, and the Y
                                 // scale is not used in the matrix.
-                                var imgRotate = Matrix3d.Rotation(-roWritterattation, Vector3d.ZAxis, Point3d.Origin);
+                                var imgRotate = Matrix3d.Rotation(-totalRotation, Vector3d.ZAxis, Point3d.Origin);
                                 imgEnt.TransformBy(imgRotate);
                                 var imgScaleMat = Matrix3d.Scaling(scaleX * multiply, Point3d.Origin);
                                 imgEnt.TransformBy(imgScaleMat);
@@ -895,15 +895,15 @@ public class MapGenerator : BaseGenerator
                             // compared with the drawing.
                             var heightmet = -pixHeight * scaleY * multiply;
 
-                            var HalfWw = widthmet / 2.0;
-                            var HalfHh = heightmet / 2.0;
+                            var halfWidth = widthmet / 2.0;
+                            var halfHeight = heightmet / 2.0;
 
                             // The centre is computed from the unscaled translation minus the
                             // origin. For example, translate 1200 with origin 1000 gives 200, and
                             // the bottom-left corner is that point minus half the width and
                             // height.
                             var geo = new Point3d(itTranslate.X - origin.X, itTranslate.Y - origin.Y, 0);
-                            var BL = new Point3d(geo.X - HalfWw, geo.Y - HalfHh, geo.Z);
+                            var BL = new Point3d(geo.X - halfWidth, geo.Y - halfHeight, geo.Z);
 
                             var tex = new TextureImageInfo()
                             {
@@ -912,7 +912,7 @@ public class MapGenerator : BaseGenerator
                                 BLYmeters = BL.Y,
                                 Widthmeters = widthmet,
                                 Heightmeters = heightmet,
-                                RotationAngleRad = roWritterattation
+                                RotationAngleRad = totalRotation
                             };
                             aOutTextures.Add(tex);
                         }

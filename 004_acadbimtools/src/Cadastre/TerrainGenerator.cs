@@ -187,21 +187,21 @@ namespace acad_bimtools.Cadastre
         /// Offset from the mesh's lower-left corner to the texture's lower-left corner, negated.
         /// Example: mesh bottom-left (100,200), texture (90,180) gives (-10,-20).
         /// </summary>
-        public static Point3d CalculateTextureOffsets(List<Point3d> pointsInFeet, TextureImageInfo textureInfo)
+        public static Point3d CalculateTextureOffsets(List<Point3d> meshPoints, TextureImageInfo textureInfo)
         {
             // Extract min/max for x and y
-            double meshMinX = pointsInFeet.Min(p => p.X);
-            double meshMaxX = pointsInFeet.Max(p => p.X);
-            double meshMinY = pointsInFeet.Min(p => p.Y);
-            double meshMaxY = pointsInFeet.Max(p => p.Y);
+            double meshMinX = meshPoints.Min(p => p.X);
+            double meshMaxX = meshPoints.Max(p => p.X);
+            double meshMinY = meshPoints.Min(p => p.Y);
+            double meshMaxY = meshPoints.Max(p => p.Y);
 
             Point3d textureBL = new Point3d(textureInfo.BLXmeters, textureInfo.BLYmeters, 0);
             Point3d meshBL = new Point3d(meshMinX, meshMinY, 0);
 
             // Compute offset
-            Point3d rotatedResult = CalculateSimpleOffset(textureBL, meshBL, textureInfo.RotationAngleRad);
+            Point3d simpleOffset = CalculateSimpleOffset(textureBL, meshBL, textureInfo.RotationAngleRad);
 
-            return new Point3d(rotatedResult.X, rotatedResult.Y, 0);
+            return new Point3d(simpleOffset.X, simpleOffset.Y, 0);
         }
 
         /// <summary>
@@ -309,7 +309,7 @@ namespace acad_bimtools.Cadastre
 
                 foreach (ObjectId id in pMesh)
                 {
-                    DBObject Ent = (DBObject)tr.GetObject(id, OpenMode.ForWrite);
+                    DBObject Ent = tr.GetObject(id, OpenMode.ForWrite);
                     PolyFaceMeshVertex polyVertex = Ent as PolyFaceMeshVertex;
 
                     if (polyVertex != null)
