@@ -18,7 +18,7 @@ namespace acad_bimtools.Cadastre
 
             var inputFile = vfkFile.DownloadFile;
             int iUnits = 1;
-            bool isOrigin = false;
+            bool originAtCentre = false;
 
             if (vfkFile.Parameters != null)
             {
@@ -28,10 +28,10 @@ namespace acad_bimtools.Cadastre
 
                 var origin = vfkFile.Parameters["origin"];
                 // Only the exact text "1" turns on origin at centre.
-                isOrigin = origin == "1";
+                originAtCentre = origin == "1";
             }
 
-            return CadastreTools_ParseVfk(inputFile, iUnits, isOrigin);
+            return CadastreTools_ParseVfk(inputFile, iUnits, originAtCentre);
         }
     }
 }

@@ -44,27 +44,27 @@ namespace acad_bimtools.Sandwich
         public override void Generate(Document targetDoc, ProgressMeter pm, Point2D transformPoint = default)
         {
             Settings settings = Settings.Default;
-            SandwichObjects.Sandwich sandwichObjects = null;
+            SandwichObjects.Sandwich sandwich = null;
 
             if (fileArgs.XmlFile != null && File.Exists(fileArgs.XmlFile))
             {
-                sandwichObjects = XmlParser.DeserializeElement<SandwichObjects.Sandwich>(fileArgs.XmlFile);
+                sandwich = XmlParser.DeserializeElement<SandwichObjects.Sandwich>(fileArgs.XmlFile);
             }
             // Covers both a missing file and a file that deserializes to null.
-            if (sandwichObjects == null) throw new System.Exception("\n" + $"{LocalizationManager.GetString("ErrSandwichDataNotFound")}");
+            if (sandwich == null) throw new System.Exception("\n" + $"{LocalizationManager.GetString("ErrSandwichDataNotFound")}");
 
-            double txtHeight = sandwichObjects.Scale * 2.0;
+            double txtHeight = sandwich.Scale * 2.0;
 
-            double txtHeight02 = sandwichObjects.Scale * 3;
+            double txtHeight02 = sandwich.Scale * 3;
 
 
-            double stext = sandwichObjects.Scale * 4;
+            double stext = sandwich.Scale * 4;
 
-            double hatchSize = sandwichObjects.Scale * 6;
-            double sandWidthCoeff = sandwichObjects.Scale * 40;
+            double hatchSize = sandwich.Scale * 6;
+            double sandWidthCoeff = sandwich.Scale * 40;
             // Converts millimetre widths to drawing units, so at Scale 25 a layer width of 100
             // draws 100 units tall; at Scale 50 it draws 200.
-            double koef = sandwichObjects.Scale / 25.0;
+            double koef = sandwich.Scale / 25.0;
 
             var doc = Application.DocumentManager.MdiActiveDocument;
             var db = doc.Database;
@@ -77,20 +77,20 @@ namespace acad_bimtools.Sandwich
             ObjectId hatchLayer = lman.CreateLayer(doc, $"BT_{LocalizationManager.GetString("HatchLayer")}", Color.FromColorIndex(ColorMethod.ByAci, 251), LineWeight.LineWeight018);
 
             StyleManager sman = new StyleManager();
-            ObjectId textStyleId = sman.CreateTextStyle(doc, $"BT_{sandwichObjects.Scale}", txtHeight, settings.Font, false, false, settings.WidthFactor, 0);
+            ObjectId textStyleId = sman.CreateTextStyle(doc, $"BT_{sandwich.Scale}", txtHeight, settings.Font, false, false, settings.WidthFactor, 0);
 
             using (Transaction tr = db.TransactionManager.StartTransaction())
             {
                 using (BlockTable bt = tr.GetObject(db.BlockTableId, OpenMode.ForRead) as BlockTable)
                 {
 
-                    string blockName = sandwichObjects.Name;
+                    string blockName = sandwich.Name;
                     int suffix = 2;
                     // Appends " 2", " 3", ... to the XML name until it is unused, so repeated runs
                     // never overwrite an existing block definition.
                     while (bt.Has(blockName))
                     {
-                        blockName = string.Format("{0} {1}", sandwichObjects.Name, suffix);
+                        blockName = string.Format("{0} {1}", sandwich.Name, suffix);
                         suffix++;
                     }
 
@@ -109,7 +109,7 @@ namespace acad_bimtools.Sandwich
                         // Type 1 stacks layers along X with a vertical base line; any other value
                         // stacks them along Y with a horizontal base line. All later geometry
                         // branches on the same test.
-                        if (sandwichObjects.SandwichType == 1)
+                        if (sandwich.SandwichType == 1)
                             baseLine = new Line(new Point3d(0.0, 0.0, 0.0), new Point3d(0.0, sandWidthCoeff, 0.0));
                         else
                             baseLine = new Line(new Point3d(0.0, 0.0, 0.0), new Point3d(sandWidthCoeff, 0.0, 0.0));
@@ -124,8 +124,8 @@ namespace acad_bimtools.Sandwich
                         // Layers are drawn in ascending Order; for any type other than 1 the list
                         // is reversed so the first material ends up at the top of the stack, which
                         // sits at currY 0 and grows upward.
-                        var materials = sandwichObjects.Materials.OrderBy(x => x.Order).ToList();
-                        if (sandwichObjects.SandwichType != 1)
+                        var materials = sandwich.Materials.OrderBy(x => x.Order).ToList();
+                        if (sandwich.SandwichType != 1)
                             materials.Reverse();
 
                         foreach (SandwichObjects.Material layer in materials)
@@ -138,7 +138,7 @@ namespace acad_bimtools.Sandwich
                                 Polyline hatchRectangle = new Polyline(4);
                                 hatchRectangle.LayerId = matLayer;
 
-                                if (sandwichObjects.SandwichType == 1)
+                                if (sandwich.SandwichType == 1)
                                 {
                                     hatchRectangle.AddVertexAt(0, new Point2d(currY, 0), 0, 0, 0);
                                     hatchRectangle.AddVertexAt(1, new Point2d(currY + layerHeight, 0), 0, 0, 0);
@@ -165,7 +165,7 @@ namespace acad_bimtools.Sandwich
                                     hatch.LayerId = hatchLayer;
                                     hatch.Normal = normal;
                                     hatch.Elevation = 0.0;
-                                    hatch.PatternScale = sandwichObjects.Scale;
+                                    hatch.PatternScale = sandwich.Scale;
                                     hatch.SetHatchPattern(HatchPatternType.CustomDefined, layer.Hatch);
                                     btr.AppendEntity(hatch);
                                     tr.AddNewlyCreatedDBObject(hatch, true);
@@ -185,7 +185,7 @@ namespace acad_bimtools.Sandwich
 
                             // delimiter line for width
                             Line endLine = null;
-                            if (sandwichObjects.SandwichType == 1)
+                            if (sandwich.SandwichType == 1)
                                 endLine = new Line(new Point3d(currY + layerHeight, 0.0, 0.0), new Point3d(currY + layerHeight, sandWidthCoeff, 0.0));
                             else
                                 endLine = new Line(new Point3d(0.0, currY + layerHeight, 0.0), new Point3d(sandWidthCoeff, currY + layerHeight, 0.0));
@@ -211,7 +211,7 @@ namespace acad_bimtools.Sandwich
                         Polyline krat = null;
                         
                         // horizontal krat
-                        if (sandwichObjects.SandwichType == 1)
+                        if (sandwich.SandwichType == 1)
                         {
                             // Horizontal leader runs from the first layer out past the stack by
                             // one hatchSize, then up to a height that leaves one stext row per
@@ -274,7 +274,7 @@ namespace acad_bimtools.Sandwich
                         }
 
                         // U-value
-                        if (!string.IsNullOrEmpty(sandwichObjects.UValue))
+                        if (!string.IsNullOrEmpty(sandwich.UValue))
                         {
                             using (AttributeDefinition attDef0 = new AttributeDefinition())
                             {
@@ -286,7 +286,7 @@ namespace acad_bimtools.Sandwich
                                 attDef0.LayerId = matLayerKrat;
                                 Point3d position = new Point3d();
 
-                                if (sandwichObjects.SandwichType == 1)
+                                if (sandwich.SandwichType == 1)
                                     position = new Point3d(krYShift, -txtHeight * 4, 0.0);
                                 else
                                     position = new Point3d(sandWidthCoeff/2, -txtHeight * 4, 0.0);
@@ -298,7 +298,7 @@ namespace acad_bimtools.Sandwich
                                 attDef0.Tag = "SOUCINITEL_U";
 
                                 // default value
-                                attDef0.TextString = $"U = {sandwichObjects.UValue} W/(m².K)";
+                                attDef0.TextString = $"U = {sandwich.UValue} W/(m².K)";
 
                                 attDef0.Height = txtHeight;
                                 attDef0.WidthFactor = settings.WidthFactor;
@@ -318,7 +318,7 @@ namespace acad_bimtools.Sandwich
 
                             Point3d position = new Point3d();
 
-                            if (sandwichObjects.SandwichType == 1)
+                            if (sandwich.SandwichType == 1)
                                 position = new Point3d(krYShift, -txtHeight * 2, 0.0);
                             else
                                 position = new Point3d(sandWidthCoeff/2, -txtHeight * 2, 0.0);
@@ -330,7 +330,7 @@ namespace acad_bimtools.Sandwich
                             attDef0.Tag = "CELKOVA_TLOUSTKA";
 
                             // default value
-                            attDef0.TextString = $"{LocalizationManager.GetString("STR_THICKNESS")} {sandwichObjects.TotalWidth} mm";
+                            attDef0.TextString = $"{LocalizationManager.GetString("STR_THICKNESS")} {sandwich.TotalWidth} mm";
 
                             attDef0.Height = txtHeight;
                             attDef0.WidthFactor = settings.WidthFactor;
@@ -340,7 +340,7 @@ namespace acad_bimtools.Sandwich
                         // For type 1 the list is reversed back, so labels run bottom-up in
                         // ascending Order; for other types it stays reversed from the drawing
                         // loop. The leader anchor uses materials[0] before this step.
-                        if (sandwichObjects.SandwichType == 1)
+                        if (sandwich.SandwichType == 1)
                         {
                             // Label rows start two stext above the origin for type 1 and one stext
                             // above the stack otherwise, one row per material every stext.
@@ -391,7 +391,7 @@ namespace acad_bimtools.Sandwich
 
                             // Rough text length estimate from character count; the widest name
                             // sets where the right-aligned thickness column ends.
-                            double curLen = materials[i].Name.Length * TEXT_WIDTH * sandwichObjects.Scale;
+                            double curLen = materials[i].Name.Length * TEXT_WIDTH * sandwich.Scale;
                             if (maxLen < curLen) maxLen = curLen;
                         }
 
