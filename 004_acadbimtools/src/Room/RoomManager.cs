@@ -705,17 +705,17 @@ namespace acad_bimtools.Room
                     // We are replacing actual id take from dictionary with storing id value in Handle -> convert to objectId
 
                     ObjectId id = new ObjectId();
-                    var itemRetyped = ((AttributeReference)tx.GetObject(attrs["ID_KRIVKY"], OpenMode.ForRead)).TextString;
+                    var curveIdText = ((AttributeReference)tx.GetObject(attrs["ID_KRIVKY"], OpenMode.ForRead)).TextString;
                     // A numeric value is read as an entity handle, any other value as a GUID; both
                     // lead to the outline polyline.
-                    if (IsNumeric(itemRetyped))
+                    if (IsNumeric(curveIdText))
                     {
-                        Handle handle = new Handle(Convert.ToInt64(itemRetyped));
+                        Handle handle = new Handle(Convert.ToInt64(curveIdText));
                         id = doc.Database.GetObjectId(false, handle, 0);
                     }
                     else
                     {
-                        id = FindPolylineByGUID(appName, doc, itemRetyped, tx);
+                        id = FindPolylineByGUID(appName, doc, curveIdText, tx);
                     }
 
                     Polyline polyline = tx.GetObject(id, OpenMode.ForRead) as Polyline;
