@@ -621,8 +621,8 @@ namespace acad_bimtools.Room
                 {
                     // The handle stored by InsertRoomTag in ID_KRIVKY leads back to the labelled
                     // polyline.
-                    var atribData2 = (AttributeReference)tx.GetObject(attribData["ID_KRIVKY"], OpenMode.ForRead);
-                    var handle = atribData2.TextString;
+                    var curveIdAttr = (AttributeReference)tx.GetObject(attribData["ID_KRIVKY"], OpenMode.ForRead);
+                    var handle = curveIdAttr.TextString;
                     var phandle = new Handle(Convert.ToInt64(handle));
                     var oid = doc.Database.GetObjectId(false, phandle, 0);
                     var polyline = (Polyline)tx.GetObject(oid, OpenMode.ForRead);
