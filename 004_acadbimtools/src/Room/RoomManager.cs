@@ -505,9 +505,9 @@ namespace acad_bimtools.Room
                 try
                 {
                     ObjectId roomTableTextStyle = styleManager.CreateTextStyle(doc, $"BT_{textHeight}", textHeight, settings.Font, false, false, settings.WidthFactor);
-                    ObjectId roomTableTag = layerManager.CreateLayer(doc, "BT_" + LocalizationManager.GetString("RoomTableLayer"), Color.FromColorIndex(ColorMethod.ByLayer, 131), LineWeight.LineWeight015, false, false);
+                    ObjectId roomTableLayer = layerManager.CreateLayer(doc, "BT_" + LocalizationManager.GetString("RoomTableLayer"), Color.FromColorIndex(ColorMethod.ByLayer, 131), LineWeight.LineWeight015, false, false);
                     tb.TableStyle = styleManager.CreateTableStyle(doc, "BT_" + LocalizationManager.GetString("RoomTableStyle"));
-                    tb.LayerId = roomTableTag;
+                    tb.LayerId = roomTableLayer;
                     // Set the table position
                     tb.Position = pr.Value;
 
