@@ -512,7 +512,7 @@ namespace acad_bimtools.Room
                     tb.Position = pr.Value;
 
                     // Set the table properties
-                    int columnCount = 0;
+                    int rowHeaderIndex = 0;
 
                     // Columns
                     tb.InsertColumns(0, settings.Scale * 10, columns.Count + 3);
@@ -537,24 +537,24 @@ namespace acad_bimtools.Room
                     }
 
                     // Headers
-                    columnCount = 0;
-                    tb.Rows[columnCount].Height = rowHeight + settings.Scale * 2;
-                    tb.Cells[columnCount, 0].TextString = LocalizationManager.GetString("STR_NUMBER_SHORT");
-                    tb.Cells[columnCount, 1].TextString = LocalizationManager.GetString("name");
+                    rowHeaderIndex = 0;
+                    tb.Rows[rowHeaderIndex].Height = rowHeight + settings.Scale * 2;
+                    tb.Cells[rowHeaderIndex, 0].TextString = LocalizationManager.GetString("STR_NUMBER_SHORT");
+                    tb.Cells[rowHeaderIndex, 1].TextString = LocalizationManager.GetString("name");
                     string headerForArea = LocalizationManager.GetString("AREA") + "\n\r" + "[m²]";
-                    tb.Cells[columnCount, 2].TextString = headerForArea;
+                    tb.Cells[rowHeaderIndex, 2].TextString = headerForArea;
 
                     foreach (TableColumn tc in columns)
                     {
-                        tb.Cells[columnCount, tc.Index + columnTableHeaderCount].TextString = tc.Header;
+                        tb.Cells[rowHeaderIndex, tc.Index + columnTableHeaderCount].TextString = tc.Header;
                     }
 
                     // Styles
-                    tb.Rows[columnCount].TextHeight = textHeight;
-                    tb.Rows[columnCount].Height = rowHeight + settings.Scale * 3;
-                    tb.Rows[columnCount].IsMergeAllEnabled = false;
-                    tb.Rows[columnCount].Alignment = CellAlignment.MiddleCenter;
-                    tb.Cells[columnCount, 1].Alignment = CellAlignment.MiddleLeft;
+                    tb.Rows[rowHeaderIndex].TextHeight = textHeight;
+                    tb.Rows[rowHeaderIndex].Height = rowHeight + settings.Scale * 3;
+                    tb.Rows[rowHeaderIndex].IsMergeAllEnabled = false;
+                    tb.Rows[rowHeaderIndex].Alignment = CellAlignment.MiddleCenter;
+                    tb.Cells[rowHeaderIndex, 1].Alignment = CellAlignment.MiddleLeft;
 
                     // fill data
                     FillRoomTableData(appName, doc, tx, sortedFilteredRefs, tb, columns);
