@@ -466,8 +466,7 @@ namespace acad_bimtools.Room
             using (Table table = new Table())
             {
 
-                List<TableColumn> roomTableColumns = new List<TableColumn>();
-                roomTableColumns = GetTableColumns();
+                List<TableColumn> roomTableColumns = GetTableColumns();
 
                 try
                 {

@@ -449,7 +449,7 @@ namespace acad_bimtools.Room
                     }
                     // Rows are sorted by the text of the room number, so "1.10" comes before "1.2"
                     // without zero padding; two-digit numbering keeps the order correct.
-                    List<ObjectId> sortedFilteredRefs = filteredRefs.OrderBy(x => x.Value).Select(v => v.Key).ToList(); ;
+                    List<ObjectId> sortedFilteredRefs = filteredRefs.OrderBy(x => x.Value).Select(v => v.Key).ToList();
 
                     if (sortedFilteredRefs.Count == 0)
                     {
@@ -497,8 +497,7 @@ namespace acad_bimtools.Room
             using (Table tb = new Table())
             {
                 // Dynamic table columns depended on the user toggles
-                List<TableColumn> columns = new List<TableColumn>();
-                columns = GetTableColumns();
+                List<TableColumn> columns = GetTableColumns();
 
                 BlockTableRecord blkTblRec;
 
