@@ -87,13 +87,13 @@ namespace acad_bimtools.Room
                 PromptResult resNumber = doc.Editor.GetString(opt);
                 if (resNumber.Status != PromptStatus.OK) return;
 
-                PromptStringOptions outp = new PromptStringOptions("\n" + BIMTech_Common_CS.LocalizationManager.GetString("PromptLevelNumber", '\n'));
-                outp.UseDefaultValue = true;
+                PromptStringOptions levelOptions = new PromptStringOptions("\n" + BIMTech_Common_CS.LocalizationManager.GetString("PromptLevelNumber", '\n'));
+                levelOptions.UseDefaultValue = true;
                 // The default is the level from the previous call, shared with CreateRoomTable
                 // through App.roomLevel.
-                outp.DefaultValue = App.roomLevel;
+                levelOptions.DefaultValue = App.roomLevel;
 
-                PromptResult resLevel = doc.Editor.GetString(outp);
+                PromptResult resLevel = doc.Editor.GetString(levelOptions);
                 if (resLevel.Status != PromptStatus.OK) return;
 
                 // Stored before any drawing change, so it persists even if the jig is later
