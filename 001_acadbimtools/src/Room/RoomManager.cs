@@ -147,7 +147,7 @@ namespace acad_bimtools.Room
 
                     // Maps each new attribute reference id to the id of the definition it came
                     // from; the map is passed to the jig together with the reference.
-                    Dictionary<ObjectId, ObjectId> tmp = new Dictionary<ObjectId, ObjectId> ();
+                    Dictionary<ObjectId, ObjectId> ids = new Dictionary<ObjectId, ObjectId> ();
 
                     if (roomInfoBlockDef.HasAttributeDefinitions)
                     {
@@ -189,12 +189,12 @@ namespace acad_bimtools.Room
                                 }
                                 ObjectId id2 = br.AttributeCollection.AppendAttribute(attRef);
                                 transaction.AddNewlyCreatedDBObject(attRef, true);
-                                tmp.Add(id2, attDef.ObjectId);
+                                ids.Add(id2, attDef.ObjectId);
                             }
                         }
                     }
 
-                    BlockEntityJig jig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, transaction, br, tmp);
+                    BlockEntityJig jig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, transaction, br, ids);
                     // A cancelled jig returns before Commit, so the reference and its attributes
                     // are discarded with the transaction.
                     if (jig.Run() != PromptStatus.OK) return;
