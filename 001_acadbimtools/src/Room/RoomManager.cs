@@ -297,13 +297,13 @@ namespace acad_bimtools.Room
         /// </summary>
         private Field GetAreaField(Polyline polyline)
         {
-            // Despite the variable name, this is the object id's pointer value, which the _ObjId
+            // This is the object id's pointer value, which the _ObjId
             // part of the field code expects.
-            string handle = polyline.Id.OldIdPtr.ToString();
+            string id = polyline.Id.OldIdPtr.ToString();
             // The format rounds to two decimals, appends m² and applies a 1e-6 conversion factor,
             // e.g. an area of 12,345,678 drawing units shows as 12.35 m² (with the decimal
             // separator set in the format).
-            Field f = new Field(String.Format("%<\\AcObjProp.16.2 Object(%<\\_ObjId {0}>%).Area \\f \"%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]\">%", handle));
+            Field f = new Field(String.Format("%<\\AcObjProp.16.2 Object(%<\\_ObjId {0}>%).Area \\f \"%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]\">%", id));
             // Evaluated at once so the new attribute shows a value before the next regeneration.
             f.Evaluate();
             return f;
