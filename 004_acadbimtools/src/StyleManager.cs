@@ -30,7 +30,7 @@ namespace acad_bimtools
         /// </summary>
         public ObjectId CreateTextStyle(Document doc, string name, double fontSize, string fontName = "Arial", bool isBold = false, bool isItalic = false, double scale = 1.0, int attemptNr = 0)
         {
-            ObjectId toolExist = ObjectId.Null;
+            ObjectId textStyleId = ObjectId.Null;
             try
             {
                 using (doc.LockDocument())
@@ -42,9 +42,9 @@ namespace acad_bimtools
                         // arguments are ignored.
                         if (textStyleTable.Has(name))
                         {
-                            ObjectId privi = textStyleTable[name];
+                            ObjectId id = textStyleTable[name];
                             trans.Abort();
-                            return privi;
+                            return id;
                         }
 
                         var record = new TextStyleTableRecord();
@@ -69,7 +69,7 @@ namespace acad_bimtools
                         textStyleTable.Add(record);
                         trans.AddNewlyCreatedDBObject(record, true);
 
-                        toolExist = record.ObjectId;
+                        textStyleId = record.ObjectId;
 
                         trans.Commit();
                     }
@@ -105,7 +105,7 @@ namespace acad_bimtools
                 }
                 throw new System.Exception("Could not create TextStyle " + fontName);
             }
-            return toolExist;
+            return textStyleId;
         }
 
         public ObjectId CreateTableStyle(Document doc, string styleName)
