@@ -116,10 +116,10 @@ namespace acad_bimtools
             {
                 using (Transaction trans = doc.Database.TransactionManager.StartTransaction())
                 {
-                    DBDictionary sdpfxDictionary = (DBDictionary)trans.GetObject(doc.Database.TableStyleDictionaryId, OpenMode.ForRead);
-                    if (sdpfxDictionary.Contains(styleName))
+                    DBDictionary tsDict = (DBDictionary)trans.GetObject(doc.Database.TableStyleDictionaryId, OpenMode.ForRead);
+                    if (tsDict.Contains(styleName))
                     {
-                        stId = sdpfxDictionary.GetAt(styleName);
+                        stId = tsDict.GetAt(styleName);
                     }
                     else
                     {
