@@ -26,12 +26,12 @@ namespace acad_bimtools.Utils
         /// <summary>
         /// Creates an attribute in a definition block.
         /// </summary>
-        /// <param name="blokDef">Block definition record.</param>
+        /// <param name="blockDef">Block definition record.</param>
         /// <param name="alignmentPoint">Insertion point of the attribute within the definition block.</param>
         /// <param name="blockAttr">Tag, prompt, text and display options of the attribute.</param>
         /// <param name="layerId">Layer of the attribute, or ObjectId.Null to keep the default.</param>
         /// <param name="textStyleId">Text style of the attribute, or ObjectId.Null to keep the default.</param>
-        public void CreateAttribute(BlockTableRecord blokDef, Point3d alignmentPoint, BlockAttribute blockAttr, ObjectId layerId, ObjectId textStyleId)
+        public void CreateAttribute(BlockTableRecord blockDef, Point3d alignmentPoint, BlockAttribute blockAttr, ObjectId layerId, ObjectId textStyleId)
         {
             using (AttributeDefinition attrDef = new AttributeDefinition())
             {
@@ -68,9 +68,9 @@ namespace acad_bimtools.Utils
                 // A width factor of zero, which is what an unset double holds, falls back to 1;
                 // for example 0 becomes 1, and 0.8 stays 0.8.
                 attrDef.WidthFactor = blockAttr.WidthFactor == 0 ? 1 : blockAttr.WidthFactor;
-                // Appending needs blokDef to be open for write.
-                blokDef.AppendEntity(attrDef);
-                blokDef.Database.TransactionManager.TopTransaction.AddNewlyCreatedDBObject(attrDef, true);
+                // Appending needs blockDef to be open for write.
+                blockDef.AppendEntity(attrDef);
+                blockDef.Database.TransactionManager.TopTransaction.AddNewlyCreatedDBObject(attrDef, true);
             }
         }
 
