@@ -87,13 +87,13 @@ namespace acad_bimtools.Room
                 PromptResult resNumber = doc.Editor.GetString(opt);
                 if (resNumber.Status != PromptStatus.OK) return;
 
-                PromptStringOptions outp = new PromptStringOptions("\n" + BIMTech_Common_CS.LocalizationManager.GetString("PromptLevelNumber", '\n'));
-                outp.UseDefaultValue = true;
+                PromptStringOptions levelOptions = new PromptStringOptions("\n" + BIMTech_Common_CS.LocalizationManager.GetString("PromptLevelNumber", '\n'));
+                levelOptions.UseDefaultValue = true;
                 // The default is the level from the previous call, shared with CreateRoomTable
                 // through App.roomLevel.
-                outp.DefaultValue = App.roomLevel;
+                levelOptions.DefaultValue = App.roomLevel;
 
-                PromptResult resLevel = doc.Editor.GetString(outp);
+                PromptResult resLevel = doc.Editor.GetString(levelOptions);
                 if (resLevel.Status != PromptStatus.OK) return;
 
                 // Stored before any drawing change, so it persists even if the jig is later
@@ -147,7 +147,7 @@ namespace acad_bimtools.Room
 
                     // Maps each new attribute reference id to the id of the definition it came
                     // from; the map is passed to the jig together with the reference.
-                    Dictionary<ObjectId, ObjectId> tmp = new Dictionary<ObjectId, ObjectId> ();
+                    Dictionary<ObjectId, ObjectId> ids = new Dictionary<ObjectId, ObjectId> ();
 
                     if (roomInfoBlockDef.HasAttributeDefinitions)
                     {
@@ -189,12 +189,12 @@ namespace acad_bimtools.Room
                                 }
                                 ObjectId id2 = br.AttributeCollection.AppendAttribute(attRef);
                                 transaction.AddNewlyCreatedDBObject(attRef, true);
-                                tmp.Add(id2, attDef.ObjectId);
+                                ids.Add(id2, attDef.ObjectId);
                             }
                         }
                     }
 
-                    BlockEntityJig jig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, transaction, br, tmp);
+                    BlockEntityJig jig = new BlockEntityJig(doc.Editor.CurrentUserCoordinateSystem, transaction, br, ids);
                     // A cancelled jig returns before Commit, so the reference and its attributes
                     // are discarded with the transaction.
                     if (jig.Run() != PromptStatus.OK) return;
@@ -297,13 +297,13 @@ namespace acad_bimtools.Room
         /// </summary>
         private Field GetAreaField(Polyline polyline)
         {
-            // Despite the variable name, this is the object id's pointer value, which the _ObjId
+            // This is the object id's pointer value, which the _ObjId
             // part of the field code expects.
-            string handle = polyline.Id.OldIdPtr.ToString();
+            string id = polyline.Id.OldIdPtr.ToString();
             // The format rounds to two decimals, appends m² and applies a 1e-6 conversion factor,
             // e.g. an area of 12,345,678 drawing units shows as 12.35 m² (with the decimal
             // separator set in the format).
-            Field f = new Field(String.Format("%<\\AcObjProp.16.2 Object(%<\\_ObjId {0}>%).Area \\f \"%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]\">%", handle));
+            Field f = new Field(String.Format("%<\\AcObjProp.16.2 Object(%<\\_ObjId {0}>%).Area \\f \"%lu2%pr2%ps[, m²]%ds44%ct8[1e-006]\">%", id));
             // Evaluated at once so the new attribute shows a value before the next regeneration.
             f.Evaluate();
             return f;
@@ -466,8 +466,7 @@ namespace acad_bimtools.Room
             using (Table table = new Table())
             {
 
-                List<TableColumn> roomTableColumns = new List<TableColumn>();
-                roomTableColumns = GetTableColumns();
+                List<TableColumn> roomTableColumns = GetTableColumns();
 
                 try
                 {
@@ -621,8 +620,8 @@ namespace acad_bimtools.Room
                 {
                     // The handle stored by InsertRoomTag in ID_KRIVKY leads back to the labelled
                     // polyline.
-                    var atribData2 = (AttributeReference)tx.GetObject(attribData["ID_KRIVKY"], OpenMode.ForRead);
-                    var handle = atribData2.TextString;
+                    var curveIdAttr = (AttributeReference)tx.GetObject(attribData["ID_KRIVKY"], OpenMode.ForRead);
+                    var handle = curveIdAttr.TextString;
                     var phandle = new Handle(Convert.ToInt64(handle));
                     var oid = doc.Database.GetObjectId(false, phandle, 0);
                     var polyline = (Polyline)tx.GetObject(oid, OpenMode.ForRead);

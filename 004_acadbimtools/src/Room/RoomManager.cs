@@ -449,7 +449,7 @@ namespace acad_bimtools.Room
                     }
                     // Rows are sorted by the text of the room number, so "1.10" comes before "1.2"
                     // without zero padding; two-digit numbering keeps the order correct.
-                    List<ObjectId> sortedFilteredRefs = filteredRefs.OrderBy(x => x.Value).Select(v => v.Key).ToList(); ;
+                    List<ObjectId> sortedFilteredRefs = filteredRefs.OrderBy(x => x.Value).Select(v => v.Key).ToList();
 
                     if (sortedFilteredRefs.Count == 0)
                     {
@@ -497,22 +497,21 @@ namespace acad_bimtools.Room
             using (Table tb = new Table())
             {
                 // Dynamic table columns depended on the user toggles
-                List<TableColumn> columns = new List<TableColumn>();
-                columns = GetTableColumns();
+                List<TableColumn> columns = GetTableColumns();
 
                 BlockTableRecord blkTblRec;
 
                 try
                 {
                     ObjectId roomTableTextStyle = styleManager.CreateTextStyle(doc, $"BT_{textHeight}", textHeight, settings.Font, false, false, settings.WidthFactor);
-                    ObjectId roomTableTag = layerManager.CreateLayer(doc, "BT_" + LocalizationManager.GetString("RoomTableLayer"), Color.FromColorIndex(ColorMethod.ByLayer, 131), LineWeight.LineWeight015, false, false);
+                    ObjectId roomTableLayer = layerManager.CreateLayer(doc, "BT_" + LocalizationManager.GetString("RoomTableLayer"), Color.FromColorIndex(ColorMethod.ByLayer, 131), LineWeight.LineWeight015, false, false);
                     tb.TableStyle = styleManager.CreateTableStyle(doc, "BT_" + LocalizationManager.GetString("RoomTableStyle"));
-                    tb.LayerId = roomTableTag;
+                    tb.LayerId = roomTableLayer;
                     // Set the table position
                     tb.Position = pr.Value;
 
                     // Set the table properties
-                    int columnCount = 0;
+                    int rowHeaderIndex = 0;
 
                     // Columns
                     tb.InsertColumns(0, settings.Scale * 10, columns.Count + 3);
@@ -537,24 +536,24 @@ namespace acad_bimtools.Room
                     }
 
                     // Headers
-                    columnCount = 0;
-                    tb.Rows[columnCount].Height = rowHeight + settings.Scale * 2;
-                    tb.Cells[columnCount, 0].TextString = LocalizationManager.GetString("STR_NUMBER_SHORT");
-                    tb.Cells[columnCount, 1].TextString = LocalizationManager.GetString("name");
+                    rowHeaderIndex = 0;
+                    tb.Rows[rowHeaderIndex].Height = rowHeight + settings.Scale * 2;
+                    tb.Cells[rowHeaderIndex, 0].TextString = LocalizationManager.GetString("STR_NUMBER_SHORT");
+                    tb.Cells[rowHeaderIndex, 1].TextString = LocalizationManager.GetString("name");
                     string headerForArea = LocalizationManager.GetString("AREA") + "\n\r" + "[m²]";
-                    tb.Cells[columnCount, 2].TextString = headerForArea;
+                    tb.Cells[rowHeaderIndex, 2].TextString = headerForArea;
 
                     foreach (TableColumn tc in columns)
                     {
-                        tb.Cells[columnCount, tc.Index + columnTableHeaderCount].TextString = tc.Header;
+                        tb.Cells[rowHeaderIndex, tc.Index + columnTableHeaderCount].TextString = tc.Header;
                     }
 
                     // Styles
-                    tb.Rows[columnCount].TextHeight = textHeight;
-                    tb.Rows[columnCount].Height = rowHeight + settings.Scale * 3;
-                    tb.Rows[columnCount].IsMergeAllEnabled = false;
-                    tb.Rows[columnCount].Alignment = CellAlignment.MiddleCenter;
-                    tb.Cells[columnCount, 1].Alignment = CellAlignment.MiddleLeft;
+                    tb.Rows[rowHeaderIndex].TextHeight = textHeight;
+                    tb.Rows[rowHeaderIndex].Height = rowHeight + settings.Scale * 3;
+                    tb.Rows[rowHeaderIndex].IsMergeAllEnabled = false;
+                    tb.Rows[rowHeaderIndex].Alignment = CellAlignment.MiddleCenter;
+                    tb.Cells[rowHeaderIndex, 1].Alignment = CellAlignment.MiddleLeft;
 
                     // fill data
                     FillRoomTableData(appName, doc, tx, sortedFilteredRefs, tb, columns);
@@ -705,17 +704,17 @@ namespace acad_bimtools.Room
                     // We are replacing actual id take from dictionary with storing id value in Handle -> convert to objectId
 
                     ObjectId id = new ObjectId();
-                    var itemRetyped = ((AttributeReference)tx.GetObject(attrs["ID_KRIVKY"], OpenMode.ForRead)).TextString;
+                    var curveIdText = ((AttributeReference)tx.GetObject(attrs["ID_KRIVKY"], OpenMode.ForRead)).TextString;
                     // A numeric value is read as an entity handle, any other value as a GUID; both
                     // lead to the outline polyline.
-                    if (IsNumeric(itemRetyped))
+                    if (IsNumeric(curveIdText))
                     {
-                        Handle handle = new Handle(Convert.ToInt64(itemRetyped));
+                        Handle handle = new Handle(Convert.ToInt64(curveIdText));
                         id = doc.Database.GetObjectId(false, handle, 0);
                     }
                     else
                     {
-                        id = FindPolylineByGUID(appName, doc, itemRetyped, tx);
+                        id = FindPolylineByGUID(appName, doc, curveIdText, tx);
                     }
 
                     Polyline polyline = tx.GetObject(id, OpenMode.ForRead) as Polyline;
