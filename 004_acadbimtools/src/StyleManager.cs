@@ -28,7 +28,7 @@ namespace acad_bimtools
         /// Falls back on failure: first Arial, then Calibri, then installed font families by index,
         /// up to attempt 19, after which it throws.
         /// </summary>
-        public ObjectId CreateTextStyle(Document doc, string name, double fontSize, string fontName = "Arial", bool isBold = false, bool isItalic = false, double scale = 1.0, int attemptNr = 0)
+        public ObjectId CreateTextStyle(Document doc, string name, double fontSize, string fontName = DEFAULT_FONT, bool isBold = false, bool isItalic = false, double scale = 1.0, int attemptNr = 0)
         {
             ObjectId textStyleId = ObjectId.Null;
             try

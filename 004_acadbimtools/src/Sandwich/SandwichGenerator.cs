@@ -429,7 +429,7 @@ namespace acad_bimtools.Sandwich
                                 cspace.AppendEntity(blockRef);
                                 tr.AddNewlyCreatedDBObject(blockRef, true);
 
-                                Dictionary<ObjectId, ObjectId> dictAttdefAttref = new Dictionary<ObjectId, ObjectId>();
+                                Dictionary<ObjectId, ObjectId> dictAttrefAttdef = new Dictionary<ObjectId, ObjectId>();
 
                                 // Adds the current annotation scale context to the reference when
                                 // the block reports NotApplicable; otherwise the reference is
@@ -466,12 +466,12 @@ namespace acad_bimtools.Sandwich
 
                                             ObjectId arId = blockRef.AttributeCollection.AppendAttribute(ar);
                                             tr.AddNewlyCreatedDBObject(ar, true);
-                                            dictAttdefAttref.Add(arId, ad.ObjectId);
+                                            dictAttrefAttdef.Add(arId, ad.ObjectId);
                                         }
                                     }
                                 }
 
-                                Room.RoomJig jig = new Room.RoomJig(ed.CurrentUserCoordinateSystem, tr, blockRef, dictAttdefAttref);
+                                Room.RoomJig jig = new Room.RoomJig(ed.CurrentUserCoordinateSystem, tr, blockRef, dictAttrefAttdef);
                                 
                                 // Returning here skips Commit, so the transaction is disposed
                                 // without committing and the new block definition, reference and
